@@ -300,9 +300,9 @@ sealed partial class Launcher : Form
         }
     }
 
-    private static Label LabelAt(string text, int x, int y, int w, int h, int size, Color color, bool bold)
+    private static Label LabelAt(string text, int x, int y, int w, int h, float size, Color color, bool bold)
     { Label label = new Label(); StyleLabel(label, text, x, y, w, h, size, color, bold); return label; }
-    private static void StyleLabel(Label label, string text, int x, int y, int w, int h, int size, Color color, bool bold)
+    private static void StyleLabel(Label label, string text, int x, int y, int w, int h, float size, Color color, bool bold)
     {
         label.Bounds = new Rectangle(x, y, w, h); label.Text = text; label.TextAlign = ContentAlignment.MiddleLeft;
         label.ForeColor = color; label.BackColor = Color.Transparent; label.Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular);

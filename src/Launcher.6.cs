@@ -417,7 +417,7 @@ internal sealed partial class Launcher : Form
         };
     }
 
-    private static TvRow TvAction(string title, string value, Action action, string help, Func<bool> enabled)
+    private static TvRow TvAction(string title, string value, Action action, string help, Func<bool> enabled = null)
     {
         return new TvRow
         {
@@ -429,7 +429,7 @@ internal sealed partial class Launcher : Form
         };
     }
 
-    private static TvRow TvInfo(string title, Func<string> value, string help)
+    private static TvRow TvInfo(string title, Func<string> value, string help = null)
     {
         return new TvRow { Title = title, Info = true, Value = value ?? (() => ""), Help = () => help ?? "" };
     }

@@ -71,13 +71,13 @@ sealed partial class Launcher : Form
     private readonly Button play;
     private readonly Label status;
     private readonly ToolTip tip;
-    private static readonly string InstallFolder = "";
+    private static readonly string InstallFolder = GameFolder;
     private readonly CheckBox metricSpeedometer;
     private bool installed;
     private bool busy;
 
     private static readonly string Preferences = Path.Combine(LauncherDataFolder, "settings.cfg");
-    private static readonly int[] InternalScales = { 1, 2 };
+    private static readonly int[] InternalScales = { 0, 1, 2, 4, 6, 8 };
     private static readonly bool ArmHost = VulkanRendererWindows.RuntimeIsArmHost();
     private static readonly bool X86Runtime = File.Exists(Path.Combine(Base, "runtime-x86", "libGTRecomp.dll"));
     /// <summary>
@@ -388,10 +388,11 @@ sealed partial class Launcher : Form
             string line;
             while ((line = reader.ReadLine()) != null)
             {
-                // Only rows with exactly six tab-separated columns are kept, with column 0 as the
-                // key. Any other row is dropped silently, and a repeated key keeps its last row.
+                // Only rows with the key and one column per language (LanguageCodes less "auto")
+                // are kept, with column 0 as the key. Any other row is dropped silently, and a
+                // repeated key keeps its last row.
                 string[] columns = line.Split('\t');
-                if (columns.Length == 6) strings[columns[0]] = columns;
+                if (columns.Length == LanguageCodes.Length - 1) strings[columns[0]] = columns;
             }
         }
         return strings;
