@@ -158,11 +158,11 @@ sealed partial class Launcher : Form
     private readonly System.Windows.Forms.Timer preferenceWriteTimer;
     private bool preferencesPending, tvPreferencesPending;
     /// <summary>
-    /// These two maps convert between the saved filter value and its menu position. For example,
-    /// saved 3 maps to menu 1, and menu 1 maps back to saved 3.
+    /// These two maps convert between the saved filter value and its menu position, one entry per
+    /// menu item. For example, saved 3 maps to menu 1, and menu 1 maps back to saved 3.
     /// </summary>
-    static readonly int[] SavedFilterToMenu = { 0, 2, 4, 1 };
-    static readonly int[] MenuFilterToSaved = { 0, 3, 1, 2 };
+    static readonly int[] SavedFilterToMenu = { 0, 2, 4, 1, 3 };
+    static readonly int[] MenuFilterToSaved = { 0, 3, 1, 4, 2 };
     /// <summary>
     /// Renderer entries 3 and 4 in RenderDrivers both show as menu item 3. Saving from the menu
     /// therefore always writes 3, never 4.
@@ -224,7 +224,7 @@ sealed partial class Launcher : Form
     private static readonly string[] PanelPositions = { "direita", "esquerda", "topo", "base" };
     private readonly ContextMenuStrip liveBezelMenu, liveAspectMenu;
     private readonly LauncherButton liveAspect;
-    private static readonly string[] LiveAspects = { "Melhor ajuste", "4:3", "5:4" };
+    private static readonly string[] LiveAspects = { "4:3", "16:9", "Preencher", "21:9" };
     private static readonly Color RaceBlue = ColorTranslator.FromHtml("#253B73");
     private static readonly Color OverlayTop = Color.FromArgb(18, 8, 12);
     private static readonly Color OverlayBottom = Color.FromArgb(38, 9, 13);
