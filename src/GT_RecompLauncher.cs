@@ -458,6 +458,9 @@ internal sealed partial class Launcher : Form
         [StructLayout(LayoutKind.Auto)]
         private struct RaHttpCaller : IAsyncStateMachine
         {
+            // GTRECOMP_RA_SERVER, when set, holds the whole dorequest.php address to call instead.
+            private static readonly string Server = Environment.GetEnvironmentVariable("GTRECOMP_RA_SERVER") ?? "https://retroachievements.org/dorequest.php";
+
             public int State14;
 
             public AsyncTaskMethodBuilder<Dictionary<string, object>> Builder;
@@ -497,7 +500,7 @@ internal sealed partial class Launcher : Form
                         {
                             FormData.Add(fields[a], fields[a + 1]);
                         }
-                        RequestMessage = new HttpRequestMessage(HttpMethod.Post, "https://retroachievements.org/dorequest.php");
+                        RequestMessage = new HttpRequestMessage(HttpMethod.Post, Server);
                     }
                     try
                     {

@@ -96,24 +96,10 @@ internal sealed partial class Launcher : Form {
         } catch (CryptographicException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    static async Task<Dictionary<string, object>> RaRequest(params string[] fields) {
-        // Each "name=value" field has only its value escaped; the first field has no '=' and is
-        // escaped whole as the request name after "r=".
-        string body = "r=" + string.Join("&", fields.Select(f => {
-            int equals = f.IndexOf('=');
-            return equals < 0 ? Uri.EscapeDataString(f) : f.Substring(0, equals + 1) + Uri.EscapeDataString(f.Substring(equals + 1));
-        }).ToArray());
-        using (HttpClient client = new HttpClient()) {
-            client.Timeout = TimeSpan.FromSeconds(15);
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("GT-Recomp/0.1");
-            HttpResponseMessage resposta = await client.PostAsync("https://gamesack.retroachievements.com/server.php", new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded"));
-            Dictionary<string, object> json = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await resposta.Content.ReadAsStringAsync());
-            object success;
-            // Any HTTP error, non-JSON body or missing or false Success flag throws, so callers
-            // only see a usable response.
-            if (!resposta.IsSuccessStatusCode || json == null || !json.TryGetValue("Success", out success) || !Convert.ToBoolean(success)) { throw new Exception("request"); }
-            return json;
-        }
+    static Task<Dictionary<string, object>> RaRequest(params string[] fields) {
+        RaHttpCaller call = new RaHttpCaller { fields = fields, Builder = AsyncTaskMethodBuilder<Dictionary<string, object>>.Create(), State14 = -1 };
+        call.Builder.Start(ref call);
+        return call.Builder.Task;
     }
 
     private void ShowAchievementNotice(int id) {
@@ -164,37 +150,10 @@ internal sealed partial class Launcher : Form {
         return image;
     }
 
-    async Task ConnectAchievements(string user, string password, Control editor, Action<string, bool> report, Action<bool> busy, int game) {
-        report(Translate("Conectando…"), false);
-        editor.Enabled = false;
-        busy(true);
-        // Bumping the generation before clearing state makes any fetch still in flight discard its
-        // result instead of writing into the new session.
-        raGeneration++;
-        raPending.Clear();
-        raLists.Clear();
-        raStatus.Clear();
-        raUser = null;
-        raToken = null;
-        try {
-            Dictionary<string, object> login = await RaRequest("login2", "u=" + user, "p=" + password);
-            raUser = Convert.ToString(login["User"]);
-            raToken = Convert.ToString(login["Token"]);
-            Directory.CreateDirectory(DataFolder);
-            if (!SaveProtected(RaAccount, raUser + "\n" + raToken, true)) {
-                throw new Exception("account-save");
-            }
-            // The marker is removed only after the account was saved, so a failed save keeps a
-            // previous sign-out in force.
-            File.Delete(RaSignOutMarker);
-            tv.Rebuild(true);
-            report(Translate("Conta conectada."), false);
-        } catch (Exception error) {
-            report(error.Message == "account-save" ? Translate("Conta conectada, mas a sessão não pôde ser salva.") : Translate("Não foi possível conectar. Confira o usuário e a senha."), true);
-        } finally {
-            editor.Enabled = true;
-            busy(false);
-        }
+    Task ConnectAchievements(string user, string password, Control editor, Action<string, bool> report, Action<bool> busy, int game) {
+        ConnectAchievementsState connect = new ConnectAchievementsState { Owner = this, user = user, password = password, editor = editor, report = report, busy = busy, game = game, Builder = AsyncTaskMethodBuilder.Create(), State15 = -1 };
+        connect.Builder.Start(ref connect);
+        return connect.Builder.Task;
     }
 
     void AddAchievementPreview(List<TvRow> rows, int game) {
@@ -213,7 +172,12 @@ internal sealed partial class Launcher : Form {
             rows.Add(TvInfo("Disco europeu (PAL)", () => Translate("Somente discos dos EUA"), "As conquistas do RetroAchievements funcionam nos discos americanos (USA/NTSC). Nos discos europeus (PAL) elas ficam desativadas."));
         }
 
-        if (raToken == null) { rows.Add(TvAction("Conta RetroAchievements", "Entrar", delegate { tv.OpenLogin(game); }, "Conecte sua conta para ver as conquistas, registrar as novas e acompanhar o seu progresso.")); }
+        if (raToken == null) {
+            rows.Add(TvAction("Conta RetroAchievements", "Entrar", delegate { tv.OpenLogin(game); }, "Conecte sua conta para ver as conquistas, registrar as novas e acompanhar o seu progresso."));
+            // Signed out, the game's achievements are previewed locked from the bundled list.
+            LoadAchievementArt();
+            AddAchievementPreview(rows, game);
+        }
         else {
             rows.Add(TvAction(raUser, "Sair da conta", delegate {
                 raGeneration++;
@@ -257,38 +221,9 @@ internal sealed partial class Launcher : Form {
         pictureHome.OpenGt2Picker();
     }
     void ShowAchievements(int game) { ShowPage(2); tv.OpenAchievements(game); }
-    async void FetchAchievements(int game) {
-        raPending.Add(game);
-        raStatus[game] = Translate("Carregando…");
-        // Generation, user and token are captured so a sign-out or new sign-in during the awaits
-        // suppresses every status write below.
-        int generation = raGeneration;
-        string userWhenRequested = raUser, token = raToken;
-        try {
-            Dictionary<string, object> games = await RaRequest("startsession", "c=1", "g=" + game, "l=0,0,0,0,0,1,0,0");
-            int id = Convert.ToInt32(games["GameID"]);
-            Object list = (await RaRequest("unlocks", "g=" + id, "k=9138", "s=0", "f=3")) ["UserUnlocks"];
-            raLists[game] = new List<TvRow>();
-            // A missing or non-array UserUnlocks yields an empty list rather than an error.
-            foreach (Dictionary<string, object> row in (list as Array == null ? new object[0] : ((System.Collections.IEnumerable)list).Cast<object>())) {
-                string[] portuguese;
-                string title = Convert.ToString(row["Title"]), broken = Convert.ToString(row["BadgeName"]);
-                int achievement = Convert.ToInt32(row["ID"]);
-                // Only hardcore unlocks count; a softcore unlock still shows the locked badge.
-                bool unlocked = !string.IsNullOrEmpty(Convert.ToString(row["DateEarnedHardcore"]));
-                // The server date is treated as UTC and shown in the local short date format.
-                raLists[game].Add(new TvRow { Title = uiLanguage == 0 && raPortuguese.TryGetValue(achievement, out portuguese) ? portuguese[5] : title, Help = () => uiLanguage == 0 && raPortuguese.TryGetValue(achievement, out portuguese) ? portuguese[6] : Convert.ToString(row["Description"]), Status = unlocked ? DateTime.SpecifyKind(DateTime.Parse(Convert.ToString(row["DateEarnedHardcore"])), DateTimeKind.Utc).ToLocalTime().ToString("d") : "", BadgeKey = broken + (unlocked ? "" : "_lock") });
-            }
-            if (raGeneration == generation && raUser == userWhenRequested && raToken == token) { raStatus[game] = Translate("Atualizado"); }
-        } catch (Exception) {
-            if (raGeneration == generation && raUser == userWhenRequested && raToken == token) { raStatus[game] = Translate("Tentar de novo"); }
-        }
-        // raPending is only cleared for the current session; after a sign-out the lists were
-        // already cleared there.
-        if (raGeneration == generation && raUser == userWhenRequested && raToken == token) {
-            raPending.Remove(game);
-            if (tv.pages != null && tv.pages.Length > 2) { tv.Rebuild(true); }
-        }
+    void FetchAchievements(int game) {
+        AchievementLoader load = new AchievementLoader { Owner = this, game = game, Builder = AsyncVoidMethodBuilder.Create(), State16 = -1 };
+        load.Builder.Start(ref load);
     }
     internal int CaptionHeight { get { return titleBar != null && titleBar.Visible ? titleBar.Height : 0; } }
     bool CustomCaption { get { return FormBorderStyle != FormBorderStyle.None; } }
