@@ -46,7 +46,7 @@ internal sealed partial class Launcher : Form {
     var rr = ToScreenRect(cr.X, cr.Y, cr.Width, cr.Height);
     float bx = c == 0 ? 78 : 978;
     bool on = c == gt2Mode;
-    using (var p = Rounded(rr, 12 * scale2)) {
+    using (var p = RoundRect(rr, 12 * scale2)) {
      // Four passes, widest first, each 7 units wider than the next. Their low alphas add up to a
      // glow that is brightest near the border.
      if (on) for (int e = 4; e >= 1; e--) using (var glow = new Pen(Color.FromArgb(28, GranTurismo2Color), e * 7 * scale2)) g.DrawPath(glow, p);
@@ -65,7 +65,7 @@ internal sealed partial class Launcher : Form {
     // Cards 0 and 1 check installedDiscs slots 1 and 2.
     bool available = System.IO.File.Exists(owner.installedDiscs[c + 1]);
     using (var disc = new Pen(Color.FromArgb(220, 224, 230), 2.2f * scale2))
-    using (var d = Rounded(PlaceRect(bx + 61, 438, 44, 30), 7 * scale2)) { g.DrawPath(disc, d); g.DrawLine(disc, PlacePoint(bx + 61, 456), PlacePoint(bx + 105, 456)); using (var hole = new SolidBrush(Color.FromArgb(220, 224, 230))) g.FillEllipse(hole, PlaceRect(bx + 92, 459, 6, 6)); }
+    using (var d = RoundRect(PlaceRect(bx + 61, 438, 44, 30), 7 * scale2)) { g.DrawPath(disc, d); g.DrawLine(disc, PlacePoint(bx + 61, 456), PlacePoint(bx + 105, 456)); using (var hole = new SolidBrush(Color.FromArgb(220, 224, 230))) g.FillEllipse(hole, PlaceRect(bx + 92, 459, 6, 6)); }
     using (var txt = new SolidBrush(available ? Color.White : Color.FromArgb(255, 120, 120))) g.DrawString(Launcher.Translate(available ? "Disco disponível" : "Disco ausente"), cardState, txt, PlacePoint(bx + 122, 436));
    }
    Font hint = GetFont("@textsemi", 26.17954f, FontStyle.Regular);
