@@ -6,6 +6,7 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -118,15 +119,8 @@ internal sealed partial class Launcher : Form {
         DateTime newest = DateTime.MinValue; foreach (string path in ResumeStates(sessionFolder ?? Gt1DataFolder)) { DateTime written = File.GetLastWriteTimeUtc(path); if (written > newest) newest = written; }
         return newest;
     }
-    internal async void CloseGameSettings() {
-        // Before a bezel change restarts the game, command 55 is sent, which is expected to write
-        // the resume state (slot99). The loop then waits until a slot99 file is newer than the
-        // previous newest one. It gives up after 10 s or when the process exits, so the restart
-        // cannot hang. Polling every 25 ms keeps the UI responsive because this method is async.
-        if (BezelChanged()) { Process old; lock (gameSync) old = game; if (old != null) { Directory.CreateDirectory(Gt1DataFolder); DateTime before = NewestResumeState(); SendGameCommand(55); var deadline = DateTime.UtcNow.AddSeconds(10); while (NewestResumeState() <= before && DateTime.UtcNow < deadline && !old.HasExited) await Task.Delay(25); } }
-        // The restart is decided by comparing signatures taken before and after the settings page.
-        // If nothing relevant changed, command 20 with value 0 resumes the running game instead.
-        bool restart = gameSettingsBefore != SessionSignature(); gameSettingsOpen = false; dashboard.Hide(); if (activeWindow == IntPtr.Zero) return; if (restart) await RestartGame(); else SendGameCommand(20, 0);
+    internal void CloseGameSettings() {
+        GameSettingsApplier applier = new GameSettingsApplier(); applier.Owner = this; applier.Builder = AsyncVoidMethodBuilder.Create(); applier.State11 = -1; applier.Builder.Start(ref applier);
     }
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); StyleTitleBar(Handle); }
     private static void StyleTitleBar(IntPtr window) {
@@ -158,12 +152,8 @@ internal sealed partial class Launcher : Form {
         if (restoreDashboardFullscreen) ToggleDashboardFullscreen(); ShowPage(0);
     }
     private void DescribeDevices() { string first = deviceNames.Length > 0 ? deviceNames[0] : Translate("Teclado"), second = !enablePlayerTwo.Checked ? Translate("Desativado") : deviceNames.Length > 1 ? deviceNames[1] : Translate("Aguardando controle"); devices.Text = Translate("Jogador 1") + " · " + first + "\n" + Translate("Jogador 2") + " · " + second; tip.SetToolTip(devices, devices.Text); }
-    private async Task ListDevices() {
-        if (running && !ShowQuestion("Atualizar o emulador para listar os controles USB atuais?")) return;
-        devices.Text = Translate("Verificando dispositivos USB…"); string root = Root; Process install;
-        install = await Task.Factory.StartNew(() => BeginPowerShell("-File \"" + Path.Combine(root, "install.ps1") + "\"", root, true)); await install.WaitForExitAsync();
-        Process process = Process.Start(new ProcessStartInfo(GameExecutable(), "--list-devices") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 });
-        await process.WaitForExitAsync(); DescribeDevices();
+    private Task ListDevices() {
+        DeviceListLoader loader = new DeviceListLoader(); loader.Owner = this; loader.Builder = AsyncTaskMethodBuilder.Create(); loader.State12 = -1; loader.Builder.Start(ref loader); return loader.Builder.Task;
     }
     /// <summary>
     /// Raw images use 2352-byte sectors. In Mode 2 Form 1, the 2048 user bytes follow a 24-byte

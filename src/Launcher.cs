@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Text;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -187,13 +188,13 @@ sealed partial class Launcher : Form
         "Tech 5 Vermelha", "Tech 5 Azul", "Madeira d'Fangio", "Madeira clara",
         "Carbono Vermelho", "Carbono Azul", "Chassi Cinza"
     };
-    private static readonly string[] BuiltInBezelKeys = { "", "Endgame", "Ascar2001", "Nascar2003" };
-    private static readonly string[] BuiltInBezelNames = { "Nenhuma", "Endgame", "ASCAR 2001", "NASCAR 2003" };
+    private static readonly string[] BuiltInBezelKeys = BezelStyles.Concat(new[] { "", "Endgame", "Ascar2001", "Nascar2003" }).ToArray();
+    private static readonly string[] BuiltInBezelNames = BezelStyleNames.Concat(new[] { "Nenhuma", "Endgame", "ASCAR 2001", "NASCAR 2003" }).ToArray();
     /// <summary>
-    /// Imported bezels come after "none", the seven styles and the four built-ins, so the first one
-    /// sits at index 1 + 7 + 4 = 12.
+    /// Imported bezels come after "none", the seven styles and the four built-ins (together the
+    /// built-in keys), so the first one sits at index 1 + 7 + 4 = 12.
     /// </summary>
-    private static readonly int FirstImportedBezel = 1 + BezelStyles.Length + BuiltInBezelKeys.Length;
+    private static readonly int FirstImportedBezel = 1 + BuiltInBezelKeys.Length;
     private static readonly Color BezelBlue = ColorTranslator.FromHtml("#253B73");
     private static readonly Color BezelRed = ColorTranslator.FromHtml("#E63946");
     private Bitmap bezelArtwork;
