@@ -335,18 +335,25 @@ sealed partial class Launcher : Form
             dialog.Filter = Translate("Imagens de disco") + " (*.chd;*.cue;*.iso;*.bin)|*.chd;*.cue;*.iso;*.bin|" + Translate("Todos os arquivos") + " (*.*)|*.*";
             dialog.Multiselect = false;
             if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
+            // The copy and the fingerprint run off the UI thread; busy and discImportFile keep the
+            // form open until they end.
+            busy = true; discImportMode = gt2Mode; discImportFile = dialog.FileName;
+            ShowDiscImport(Translate("Importando disco"), 0);
+            IProgress<int> copy = new Progress<int>(ShowCopyProgress);
             try
             {
-                string target = InstallOwnDisc(dialog.FileName, gt2Mode >= 0 ? DiscGt2 : DiscGt1,
-                    new Progress<int>((int percent) => ShowDiscImport(Translate("Importando disco"), percent)));
+                string target = await Task.Run(() => InstallOwnDisc(discImportFile, gt2Mode >= 0 ? DiscGt2 : DiscGt1, copy));
                 // Only GT1 imports go through fingerprint confirmation. A false result means the
                 // player refused and the file was already deleted.
-                if (gt2Mode < 0 && !await ConfirmImportedDisc(target, DiscGt1)) { return; }
+                bool refused = gt2Mode < 0 && !await Task.Run(() => ConfirmImportedDisc(target, Array.IndexOf(DiscNames, Path.GetFileNameWithoutExtension(target))));
+                busy = false;
+                if (refused) { return; }
                 ShowDiscImport("", 100, true, true);
                 Refresh(); await Play(gt2Mode);
             }
             catch (Exception error)
             {
+                busy = false;
                 ShowDiscImport("Falhou. " + error.Message, 100, true);
             }
         }
@@ -402,8 +409,8 @@ sealed partial class Launcher : Form
             throw new IOException("A imagem não corresponde ao jogo ou modo selecionado. Use um disco compatível em CHD, BIN, CUE ou ISO de 2352 bytes.");
         }
         Directory.CreateDirectory(InstallFolder);
-        string target = Path.Combine(InstallFolder, Path.GetFileName(input));
-        // Importing a file that already sits in the install folder under its own name returns at
+        string target = Path.Combine(InstallFolder, DiscNames[identified] + Path.GetExtension(input).ToLowerInvariant());
+        // Importing a file that already sits in the install folder under its slot's name returns at
         // once. Copying it onto itself would otherwise open the same path for reading and for
         // writing.
         if (input.Equals(target, StringComparison.OrdinalIgnoreCase)) { return target; }
