@@ -127,8 +127,11 @@ sealed partial class Launcher : Form
         StyleButton(play, "", SettingsX, 610, 183, 43, Blue);
         StyleLabel(status, "", SettingsX, 610, 400, 43, 10F, Muted, false);
         StyleButton(dashboardFullscreenButton, "Tela cheia  F11", 20, 610, 200, 43, Card);
-        settingsChrome = new List<Control>(tabs) { settingsHeading, headingLine, footerLine, play, status, dashboardFullscreenButton };
+        settingsChrome = new List<Control>(tabs) { settingsHeading, headingLine, footerLine, play, dashboardFullscreenButton };
         dashboard.Controls.AddRange(settingsChrome.ToArray());
+        // The status line sits on the home, which paints beneath its transparent background; the TV
+        // screen shows the same text itself.
+        pictureHome.Controls.Add(status);
         Controls.Add(dashboard);
 
         BuildProfiles();
