@@ -83,6 +83,8 @@ internal sealed partial class Launcher : Form
                 // The runtime registers its window under gameView; waiting stops if it exits first.
                 IntPtr window;
                 while ((window = GetWindow(gameView.Handle, 5)) == IntPtr.Zero && !game.HasExited) await Task.Delay(50);
+                // The start notice ends when the window shows; a runtime gone without one failed.
+                status.Text = gameNotice.Text = window == IntPtr.Zero ? Translate("Não foi possível iniciar o jogo.") : "";
                 if (window != IntPtr.Zero)
                 {
                     activeWindow = window;
@@ -155,7 +157,8 @@ internal sealed partial class Launcher : Form
                 if (name == null || Named(name, "Xbox", "XInput") && xinputPresent.Contains(true)) continue;
                 JoystickState state = new JoystickState { Size = (uint)Marshal.SizeOf(typeof(JoystickState)), Flags = 0xFF };
                 if (joyGetPosEx(i, ref state) != 0) continue;
-                bool playStation = Named(name, "PlayStation", "DualShock", "DualSense", "Wireless Controller");
+                // A DualShock 4 names itself plainly "Wireless Controller", which Xbox pads also contain.
+                bool playStation = Named(name, "PlayStation", "DualShock", "DualSense") || name == "Wireless Controller";
                 // Axes run 0 to 65535 around 32768; the POV is in hundredths of a degree, clockwise
                 // from up, and 36000 or more when centred.
                 int bits = MapButtons(state.Buttons, playStation ? PlayStationButtons : JoystickButtons)
