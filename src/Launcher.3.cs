@@ -399,7 +399,7 @@ sealed partial class Launcher : Form
     }
     private static string InstallOwnDisc(string source, int expectedSlot, IProgress<int> progress)
     {
-        string input = Path.GetExtension(source).Equals(".cue", StringComparison.OrdinalIgnoreCase) ? ResolveBin(source) : source;
+        string input = Path.GetExtension(source).Equals(".chd", StringComparison.OrdinalIgnoreCase) ? source : ResolveBin(source);
         int identified = IdentifyDisc(input);
         // The identified slot may equal the expected slot or the slot three above it. Any other
         // value, including a disc from the other game, rejects the import before anything is
