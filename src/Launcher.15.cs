@@ -94,6 +94,8 @@ sealed partial class Launcher : Form
         raImages = new Dictionary<string, Bitmap>();
         deviceNames = new string[0];
         memcardFolder = "";
+        // DPI awareness is on unless launcher-tv.txt turns it off, as in ConfigureDpi.
+        dpiPreference = true;
         gt2Bezel = DefaultBezelFor(2);
 
         Text = "GT Recomp";

@@ -293,8 +293,8 @@ internal sealed partial class Launcher : Form {
         if (titleBar == null || !CustomCaption) { return false; }
         // On WM_NCCALCSIZE with wParam set, let the default handler compute the client rectangle,
         // then pull its top back up so the custom title bar covers the area the system caption
-        // would take.
-        if (message.Msg == 0x0083 && message.WParam != IntPtr.Zero) {
+        // would take. Elsewhere the window manager draws the caption outside the client area.
+        if (message.Msg == 0x0083 && message.WParam != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT) {
             NativeRect rect = (NativeRect)Marshal.PtrToStructure(message.LParam, typeof(NativeRect));
             base.WndProc(ref message);
             NativeRect client = (NativeRect)Marshal.PtrToStructure(message.LParam, typeof(NativeRect));

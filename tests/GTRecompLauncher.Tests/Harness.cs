@@ -37,11 +37,20 @@ sealed class LauncherRun : IDisposable
     public LauncherRun(params string[] args)
     {
         MethodInfo main = Launcher.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
-        thread = new Thread(() => main.Invoke(null, new object[] { args })) { IsBackground = true };
+        thread = new Thread(() => { OwnPosts(); main.Invoke(null, new object[] { args }); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         Form = Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => Launcher.IsInstanceOfType(f) && f.Visible && f.IsHandleCreated), 60);
         Ui(() => Application.DoEvents());
+    }
+
+    /// <summary>Mono's WindowsFormsSynchronizationContext posts through one static control, bound to the thread
+    /// that made it: each run's UI thread makes its own, so awaits resume there after earlier runs ended.</summary>
+    private static void OwnPosts()
+    {
+        Control posts = new Control();
+        posts.CreateControl();
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, posts);
     }
 
     public T Ui<T>(Func<T> work) { return (T)Form.Invoke(work); }
