@@ -412,8 +412,8 @@ internal sealed partial class Launcher : Form {
                 : 2;
         string lastDraw = LastDrawing() ?? "";
         // Two threads or fewer drop to compatibility profile 3 when the CPU drives the choice or
-        // the last drawing report contains "não pôde".
-        if (processors <= 2 && (ProfileForProcessor || lastDraw.Contains("não pôde")))
+        // the last drawing report is the processor fallback (in the interface's language).
+        if (processors <= 2 && (ProfileForProcessor || lastDraw == Translate("Última sessão: processador (a placa não pôde desenhar)")))
             recommendedProfile = 3;
         recommendedReason = (dedicatedGpu ?? recommendedAdapters.FirstOrDefault() ?? "GPU integrada") + " · " + processors + " threads";
         return recommendedProfile;

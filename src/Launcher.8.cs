@@ -45,7 +45,7 @@ sealed partial class Launcher : Form {
     }
     private string TvPlayer(int index) {
         string[] lines = devices.Text.Split('\n');
-        if (lines.Length >= 2 && lines[0].StartsWith("Jogador 1 · "))
+        if (lines.Length >= 2 && lines[0].StartsWith(Translate("Jogador 1") + " · "))
             return lines[index].Substring(lines[index].IndexOf("· ", StringComparison.Ordinal) + 2).Trim();
         return devices.Text.StartsWith("Procurando") ? "Procurando…" : "Não informado";
     }
