@@ -11,8 +11,9 @@ using System.Web.Script.Serialization;
 
 static class Program {
     static Dictionary<string, object> users, games;
-    // Tokens live only while the server runs: user → token issued by login2.
+    // Tokens issued by login2 (user → token), kept in "<data>.tokens" so a restart keeps the sessions.
     static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+    static string tokenFile;
 
     // Port: the first argument, else GTRECOMP_RA_SERVER's port, else 8087.
     // Data: the second argument, else data.json beside the exe.
@@ -20,7 +21,10 @@ static class Program {
         string server = Environment.GetEnvironmentVariable("GTRECOMP_RA_SERVER");
         string port = args.Length > 0 ? args[0] : server != null ? new Uri(server).Port.ToString() : "8087";
         JavaScriptSerializer json = new JavaScriptSerializer();
-        Dictionary<string, object> data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
+        string file = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
+        Dictionary<string, object> data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+        tokenFile = Path.ChangeExtension(file, ".tokens");
+        if (File.Exists(tokenFile)) { foreach (string line in File.ReadAllLines(tokenFile)) { string[] pair = line.Split('\t'); tokens[pair[0]] = pair[1]; } }
         users = (Dictionary<string, object>)data["Users"];
         games = (Dictionary<string, object>)data["Games"];
         HttpListener listener = new HttpListener();
@@ -53,6 +57,7 @@ static class Program {
                 byte[] random = new byte[16];
                 using (RandomNumberGenerator generator = RandomNumberGenerator.Create()) { generator.GetBytes(random); }
                 tokens[user] = token = BitConverter.ToString(random).Replace("-", "");
+                File.AppendAllText(tokenFile, user + "\t" + token + "\n");
             }
             status = 200;
             return new Dictionary<string, object> { { "Success", true }, { "User", user }, { "Token", token } };
