@@ -211,6 +211,8 @@ internal sealed partial class Launcher : Form {
                     MessageBox.Show(this, Translate("Sessão encerrada. Não foi possível remover todos os arquivos locais da conta."), "RetroAchievements", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }, "Desconectar deste computador."));
+            // Each game's list loads the first time its rows are shown; later loads come from this row.
+            if (!raStatus.ContainsKey(game)) { FetchAchievements(game); }
             rows.Add(TvAction(game == 1 ? "Gran Turismo" : "Gran Turismo 2 · Arcade e Simulação", raStatus.ContainsKey(game) ? raStatus[game] : "Atualizar", delegate { FetchAchievements(game); }, "Atualizar conquistas da conta.", () => !raPending.Contains(game)));
             if (raLists.ContainsKey(game)) { rows.AddRange(raLists[game]); }
         }

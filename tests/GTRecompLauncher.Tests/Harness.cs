@@ -42,6 +42,18 @@ sealed class LauncherRun : IDisposable
         thread.Start();
         Form = Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => Launcher.IsInstanceOfType(f) && f.Visible && f.IsHandleCreated), 60);
         Ui(() => Application.DoEvents());
+        TakeFocus();
+    }
+
+    /// <summary>
+    /// Parks the pointer on the window's lower right corner and gives it the keyboard: without a
+    /// window manager nothing does after a dialog of an earlier run closed.
+    /// </summary>
+    public void TakeFocus()
+    {
+        Point corner = Ui(() => Form.PointToScreen(new Point(Form.ClientSize.Width - 8, Form.ClientSize.Height - 8)));
+        X("mousemove", corner.X.ToString(), corner.Y.ToString());
+        X("windowfocus", Ui(() => Form.Handle.ToInt64()).ToString());
     }
 
     /// <summary>Mono's WindowsFormsSynchronizationContext posts through one static control, bound to the thread
@@ -73,11 +85,10 @@ sealed class LauncherRun : IDisposable
 
     public void WaitUi(Func<bool> condition, int seconds = 20) { Wait(() => Ui(condition), seconds); }
 
-    /// <summary>Real X key presses (xdotool) with the pointer parked over the window's lower right corner.</summary>
+    /// <summary>Real X key presses (xdotool) into the window.</summary>
     public void Keys(params string[] keys)
     {
-        Point corner = Ui(() => Form.PointToScreen(new Point(Form.ClientSize.Width - 8, Form.ClientSize.Height - 8)));
-        X("mousemove", corner.X.ToString(), corner.Y.ToString());
+        TakeFocus();
         foreach (string key in keys)
         {
             X("key", key);
