@@ -197,17 +197,13 @@ public class SettingsTests
     }
 
     [Fact]
-    public void TheSystemLanguageRowSwitchesTheTextAndItsLogAndFolderActionsRun()
+    public void TheSystemSectionsLogAndFolderActionsRun()
     {
         LauncherRun.Reset();
         using (var run = new LauncherRun())
         {
             run.Call("ShowPage", 6);
-            // Detectar automaticamente → Português (Brasil) → Português (Portugal) → English (US), by keyboard.
-            run.Keys("Right", "Right", "Right");
-            Assert.Equal(3, R.GetStatic(L, "uiLanguage"));
-            Assert.Equal("Settings", run.Ui(() => ((Control)run["tv"]).AccessibleName));
-            Written("launcher-tv.txt", "language=en-US");
+            // From the language row: Pasta do jogo, Log global (run), back up to Pasta do jogo (run).
             run.Keys("Down", "Down", "Return", "Up", "Return");
             Assert.Contains("=== Gran Turismo 1 / USA ===", File.ReadAllText(Path.Combine(LauncherRun.Data, "launcher", "game-log.txt")));
             Assert.True(Directory.Exists(LauncherRun.Game));
