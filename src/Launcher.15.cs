@@ -150,6 +150,8 @@ sealed partial class Launcher : Form
         LoadPreferences();
         RefreshSavedStates();
         BuildTvSettings();
+        // A GT2 mode given at start is chosen over the saved one, as in the GT2 picker.
+        if (launchDisc >= 0) selectedGt2Disc = launchDisc.Value;
         loading = false;
         RefreshMemory();
         UpdateInstallControls();

@@ -37,13 +37,7 @@ public class StartTests
     public void TheGt1ArgumentStartsTheGameOrAsksForTheDisc()
     {
         LauncherRun.Reset();
-        // The disc dialog may open before LauncherRun is back, so it is answered from here.
-        Task<string> asked = Task.Run(() =>
-        {
-            FormCollection forms = Application.OpenForms;
-            Form dialog = LauncherRun.Wait(() => Enumerable.Range(0, forms.Count).Select(i => forms[i]).FirstOrDefault(f => f.Visible && !LauncherRun.Launcher.IsInstanceOfType(f)), 60);
-            return (string)dialog.Invoke(new Func<string>(() => { dialog.DialogResult = DialogResult.Cancel; return dialog.Text; }));
-        });
+        Task<string> asked = CancelDiscDialog(() => false);
         using (var run = new LauncherRun("gt1"))
         {
             Assert.StartsWith("Selecionar imagem de disco", asked.Result);
@@ -62,6 +56,19 @@ public class StartTests
         }
     }
 
+    // The disc dialog may open before LauncherRun is back, so it is cancelled from here. The task gives
+    // its title, or null when the other condition comes first.
+    static Task<string> CancelDiscDialog(Func<bool> otherwise)
+    {
+        return Task.Run(() =>
+        {
+            FormCollection forms = Application.OpenForms;
+            Form dialog = null;
+            LauncherRun.Wait(() => otherwise() || (dialog = Enumerable.Range(0, forms.Count).Select(i => forms[i]).FirstOrDefault(f => f.Visible && !LauncherRun.Launcher.IsInstanceOfType(f))) != null, 60);
+            return dialog == null ? null : (string)dialog.Invoke(new Func<string>(() => { dialog.DialogResult = DialogResult.Cancel; return dialog.Text; }));
+        });
+    }
+
     [Fact]
     public void TheLaunchArgumentPicksTheGame()
     {
@@ -72,6 +79,21 @@ public class StartTests
         Assert.Null(parse(new[] { "gt2" }));
         Assert.Null(parse(new[] { "--fullscreen", "gt1" }));
         Assert.Null(parse(new string[0]));
+        // A GT2 mode given at start wins over the one saved from the picker.
+        LauncherRun.Reset();
+        Directory.CreateDirectory(Path.Combine(LauncherRun.Data, "launcher"));
+        File.WriteAllText(Path.Combine(LauncherRun.Data, "launcher", "launcher-tv.txt"), "gt2_disc=1\n");
+        Directory.CreateDirectory(LauncherRun.Game);
+        File.WriteAllBytes(Path.Combine(LauncherRun.Game, "Gran Turismo 2 (USA) (Arcade).bin"), new byte[2352]);
+        string log = Path.Combine(LauncherRun.Data, "gt2", "arcade", "gt.log");
+        Task<string> asked = CancelDiscDialog(() => File.Exists(log));
+        using (var run = new LauncherRun("gt2-arcade"))
+        {
+            Assert.Null(asked.Result);
+            LauncherRun.Wait(() => (IntPtr)run["activeWindow"], 30);
+            run.Call("CloseGame");
+            run.WaitUi(() => !(bool)run["busy"]);
+        }
     }
 
     [Fact]
