@@ -277,7 +277,7 @@ internal sealed partial class Launcher : Form
                         // path and are enabled.
                         var clickable = row.Activate != null && row.StatePath == null && on;
                         var words = current + (clickable ? "  ›" : "");
-                        Draw(g, words, Fit(g, words, clickable ? 17 : PadDirections, clickable ? FontStyle.Bold : FontStyle.Regular, value.Width - 12 * UiScale, clickable ? "@bold" : null),
+                        Draw(g, words, Fit(g, words, clickable ? 17 : 15, clickable ? FontStyle.Bold : FontStyle.Regular, value.Width - 12 * UiScale, clickable ? "@bold" : null),
                             row.Info || row.StatePath != null ? Soft : main,
                             new RectangleF(value.Left, area.Y, value.Width - 8 * UiScale, area.Height), AlignRight);
                     }

@@ -14,7 +14,7 @@ internal sealed partial class Launcher : Form {
     // them.
     var clip = g.Clip; g.SetClip(PlaceRect(1250, -60, 760, 300));
     for (float sx = 1250; sx < 2100; sx += 18f) g.DrawLine(repulsor, PlacePoint(sx, -60), PlacePoint(sx - 300, 300));
-    g.Clip = clip;
+    g.Clip = clip; clip.Dispose();
    }
    using (var path = new System.Drawing.Drawing2D.GraphicsPath()) {
     path.AddEllipse(PlaceRect(-500, 560, 1300, 420));
@@ -54,7 +54,7 @@ internal sealed partial class Launcher : Form {
      // Clips the artwork to the rounded card, so the flag and wheel are cut off at its corners.
      var save = g.Clip; g.SetClip(p, System.Drawing.Drawing2D.CombineMode.Intersect);
      if (c == 0) PaintFlag(g, bx, on); else PaintWheel(g, bx, on);
-     g.Clip = save;
+     g.Clip = save; save.Dispose();
      using (var border = new Pen(on ? GranTurismo2Color : Color.FromArgb(58, PadPrevious, 74), (on ? 3 : 2) * scale2)) g.DrawPath(border, p);
     }
     Italic(g, Launcher.Translate(c == 0 ? "Arcade" : "Simulação"), cardTitle, Brushes.White, PlacePoint(bx + 62, 236), 0.17f);

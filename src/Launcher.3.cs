@@ -381,16 +381,16 @@ sealed partial class Launcher : Form
                 if (InvokeRequired) { result = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(this,
                     Translate("Esta mídia tem identificação de PAL, mas a dump atual não corresponde ao conjunto oficial esperado.") +
                     "\n\n" + Translate("Clique em Não apenas se tiver certeza de que usou uma revisão PAL diferente. Clique em Sim para recusar a importação."), "Gran Turismo - " + Translate("validação de disco"),
-                    MessageBoxButtons.OKCancel, MessageBoxIcon.Warning))); }
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning))); }
                 else { result = MessageBox.Show(this, Translate("Esta mídia tem identificação de PAL, mas a dump atual não corresponde ao conjunto oficial esperado.") +
                     "\n\n" + Translate("Clique em Não apenas se tiver certeza de que usou uma revisão PAL diferente. Clique em Sim para recusar a importação."), "Gran Turismo - " + Translate("validação de disco"),
-                    MessageBoxButtons.OKCancel, MessageBoxIcon.Warning); }
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning); }
             }
             catch (ObjectDisposedException) { result = DialogResult.Cancel; }
             catch (InvalidOperationException) { result = DialogResult.Cancel; }
-            // Only Cancel (including a closed or disposed form) deletes the imported file and
-            // aborts. OK falls through to record approval.
-            if (result == DialogResult.Cancel) { try { File.Delete(target); } catch (IOException) { } catch (UnauthorizedAccessException) { } return false; }
+            // Yes, as the text asks, and a closed or disposed form delete the imported file and
+            // abort. Only No falls through to record approval.
+            if (result != DialogResult.No) { try { File.Delete(target); } catch (IOException) { } catch (UnauthorizedAccessException) { } return false; }
         }
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(target), "Gran Turismo" + (slot == DiscPalGt1 ? " (Europe)" : " (USA)") + ".disc.json"),
             "{\n  \"schemaVersion\": 1,\n  \"management\": \"launcher-import-unverified-approved\",\n  \"sha256\": \"0000000000000000000000000000000000000000000000000000000000000000\"\n}\n",

@@ -104,12 +104,13 @@ sealed partial class Launcher : Form {
             // spin forever. A stored link of n points at block n+1, because block 0 is the card
             // header.
             for (int cursor = b, guard = 0; cursor >= 1 && cursor < 16 && guard < 0x0f; guard++) {
+                // The walk stops when a frame's state byte is outside the 0x5x in-use range, so a
+                // chain running into a free or damaged frame ends at the last block already
+                // recorded, and on the end marker 0xffff.
+                if ((data[cursor * PadNext] & 0xf0) != 0x50) break;
                 save.Blocks.Add(cursor);
                 int next = data[cursor * PadNext + 8] | (data[cursor * PadNext + 9] << 8);
-                // The walk stops on the end marker 0xffff or when a frame's state byte is outside
-                // the 0x5x in-use range, so a chain running into a free or damaged frame ends at
-                // the last block already recorded.
-                if (next == 0xffff || (data[cursor * PadNext] & 0xf0) != 0x50) break;
+                if (next == 0xffff) break;
                 cursor = next + 1;
             }
             saves.Add(save);

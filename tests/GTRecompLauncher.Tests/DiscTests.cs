@@ -196,6 +196,23 @@ public class DiscTests
             Assert.Equal(usa, ((string[])run["americanDiscs"])[0]);
             Assert.Equal(europe, ((string[])run["europeanDiscs"])[0]);
             Assert.True((bool)run["installed"]);
+            // While a prompt holds the pad's hook, an unverified disc is asked about, off the UI
+            // thread as the import does: Yes refuses and deletes it, as the text says; No approves.
+            run.Ui(() => R.Set(run.Form, "discRegionController", new Action<int>(pressed => { })));
+            foreach (string answer in new[] { "Yes", "No" })
+            {
+                string asked = Path.Combine(LauncherRun.Game, "asked.chd");
+                File.Copy(chd, asked, true);
+                Task<bool> task = Task.Run(() => (Task<bool>)R.Call(run.Form, "ConfirmImportedDisc", asked, 0));
+                Form box = LauncherRun.Wait(() => run.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != run.Form && f.Visible && f.Text == "Gran Turismo - validação de disco")));
+                // A box without the answer is cancelled, so the run fails instead of hanging on it.
+                Button button = run.Ui(() => Controls(box).OfType<Button>().FirstOrDefault(b => b.Text == answer));
+                run.Ui(() => { if (button != null) button.PerformClick(); else box.DialogResult = DialogResult.Cancel; });
+                Assert.NotNull(button);
+                Assert.True(task.Wait(20000));
+                Assert.Equal(answer == "No", task.Result);
+                Assert.Equal(answer == "No", File.Exists(asked));
+            }
         }
     }
 }
