@@ -97,7 +97,7 @@ internal sealed partial class Launcher : Form {
     }
 
     static Task<Dictionary<string, object>> RaRequest(params string[] fields) {
-        RaHttpCaller call = new RaHttpCaller { fields = fields, Builder = AsyncTaskMethodBuilder<Dictionary<string, object>>.Create(), State14 = -1 };
+        RaHttpCaller call = new RaHttpCaller { fields = fields, Builder = AsyncTaskMethodBuilder<Dictionary<string, object>>.Create(), State = -1 };
         call.Builder.Start(ref call);
         return call.Builder.Task;
     }
@@ -151,7 +151,7 @@ internal sealed partial class Launcher : Form {
     }
 
     Task ConnectAchievements(string user, string password, Control editor, Action<string, bool> report, Action<bool> busy, int game) {
-        ConnectAchievementsState connect = new ConnectAchievementsState { Owner = this, user = user, password = password, editor = editor, report = report, busy = busy, game = game, Builder = AsyncTaskMethodBuilder.Create(), State15 = -1 };
+        ConnectAchievementsState connect = new ConnectAchievementsState { Owner = this, user = user, password = password, editor = editor, report = report, busy = busy, game = game, Builder = AsyncTaskMethodBuilder.Create(), State = -1 };
         connect.Builder.Start(ref connect);
         return connect.Builder.Task;
     }
@@ -224,7 +224,7 @@ internal sealed partial class Launcher : Form {
     }
     void ShowAchievements(int game) { ShowPage(2); tv.OpenAchievements(game); }
     void FetchAchievements(int game) {
-        AchievementLoader load = new AchievementLoader { Owner = this, game = game, Builder = AsyncVoidMethodBuilder.Create(), State16 = -1 };
+        AchievementLoader load = new AchievementLoader { Owner = this, game = game, Builder = AsyncVoidMethodBuilder.Create(), State = -1 };
         load.Builder.Start(ref load);
     }
     internal int CaptionHeight { get { return titleBar != null && titleBar.Visible ? titleBar.Height : 0; } }

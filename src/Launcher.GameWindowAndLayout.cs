@@ -120,7 +120,7 @@ internal sealed partial class Launcher : Form {
         return newest;
     }
     internal void CloseGameSettings() {
-        GameSettingsApplier applier = new GameSettingsApplier(); applier.Owner = this; applier.Builder = AsyncVoidMethodBuilder.Create(); applier.State11 = -1; applier.Builder.Start(ref applier);
+        GameSettingsApplier applier = new GameSettingsApplier(); applier.Owner = this; applier.Builder = AsyncVoidMethodBuilder.Create(); applier.State = -1; applier.Builder.Start(ref applier);
     }
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); StyleTitleBar(Handle); }
     private static void StyleTitleBar(IntPtr window) {
@@ -153,7 +153,7 @@ internal sealed partial class Launcher : Form {
     }
     private void DescribeDevices() { string first = deviceNames.Length > 0 ? deviceNames[0] : Translate("Teclado"), second = !enablePlayerTwo.Checked ? Translate("Desativado") : deviceNames.Length > 1 ? deviceNames[1] : Translate("Aguardando controle"); devices.Text = Translate("Jogador 1") + " · " + first + "\n" + Translate("Jogador 2") + " · " + second; tip.SetToolTip(devices, devices.Text); }
     private Task ListDevices() {
-        DeviceListLoader loader = new DeviceListLoader(); loader.Owner = this; loader.Builder = AsyncTaskMethodBuilder.Create(); loader.State12 = -1; loader.Builder.Start(ref loader); return loader.Builder.Task;
+        DeviceListLoader loader = new DeviceListLoader(); loader.Owner = this; loader.Builder = AsyncTaskMethodBuilder.Create(); loader.State = -1; loader.Builder.Start(ref loader); return loader.Builder.Task;
     }
     /// <summary>
     /// Raw images use 2352-byte sectors. In Mode 2 Form 1, the 2048 user bytes follow a 24-byte

@@ -15,12 +15,12 @@ internal sealed partial class Launcher : Form
 {
     private partial struct GameSettingsApplier
     {
-        public int State11;
+        public int State;
         public AsyncVoidMethodBuilder Builder;
         public Launcher Owner;
         private TaskAwaiter Awaiter;
         private DateTime BaselineTime;
-        private bool ForceRefresh;
+        private bool FreshStateSeen;
         private int Attempts;
     }
 

@@ -58,20 +58,20 @@ internal sealed partial class Launcher : Form
                 TaskAwaiter awaiter;
                 // State 1 resumes after the 200 ms wait and goes straight to the relaunch; state 0
                 // resumes inside the polling loop and records one more attempt.
-                if (State11 == 1)
+                if (State == 1)
                 {
                     awaiter = TakeAwaiter();
                     awaiter.GetResult();
                 }
                 else
                 {
-                    if (State11 == 0)
+                    if (State == 0)
                     {
                         awaiter = TakeAwaiter();
                         awaiter.GetResult();
                         // A resume state written after BaselineTime means the game saved in
                         // response to command 19, so the relaunch can start from that state.
-                        ForceRefresh = Owner.NewestResumeState() > BaselineTime;
+                        FreshStateSeen = Owner.NewestResumeState() > BaselineTime;
                         Attempts++;
                     }
                     else
@@ -84,28 +84,28 @@ internal sealed partial class Launcher : Form
                     {
                         // Polls every 100 ms for up to 60 attempts, about six seconds, and stops
                         // early once a resume state newer than the baseline appears.
-                        while (Attempts < 60 && !ForceRefresh)
+                        while (Attempts < 60 && !FreshStateSeen)
                         {
                             awaiter = Task.Delay(100).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                State11 = 0;
+                                State = 0;
                                 Awaiter = awaiter;
                                 Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                             awaiter.GetResult();
-                            ForceRefresh = Owner.NewestResumeState() > BaselineTime;
+                            FreshStateSeen = Owner.NewestResumeState() > BaselineTime;
                             Attempts++;
                         }
-                        if (ForceRefresh)
+                        if (FreshStateSeen)
                         {
                             // Waits a further 200 ms after the new state appears before closing
                             // the game.
                             awaiter = Task.Delay(200).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                State11 = 1;
+                                State = 1;
                                 Awaiter = awaiter;
                                 Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
@@ -120,18 +120,18 @@ internal sealed partial class Launcher : Form
                     // relaunchFromState is true only when a fresh resume state was seen within the
                     // polling window.
                     Owner.relaunchAfterGame = true;
-                    Owner.relaunchFromState = ForceRefresh;
+                    Owner.relaunchFromState = FreshStateSeen;
                     Owner.relaunchFullscreen = Owner.fullscreen;
                     Owner.CloseGame();
                 }
             }
             catch (Exception exception)
             {
-                State11 = -2;
+                State = -2;
                 Builder.SetException(exception);
                 return;
             }
-            State11 = -2;
+            State = -2;
             Builder.SetResult();
         }
 
@@ -143,7 +143,7 @@ internal sealed partial class Launcher : Form
         {
             TaskAwaiter awaiter = Awaiter;
             Awaiter = default(TaskAwaiter);
-            State11 = -1;
+            State = -1;
             return awaiter;
         }
 
@@ -188,22 +188,22 @@ internal sealed partial class Launcher : Form
             Owner.SendGameCommand(19, 0);
             // Resets the polling counters, because the struct fields carry values over from
             // earlier use.
-            ForceRefresh = false;
+            FreshStateSeen = false;
             Attempts = 0;
             return true;
         }
 
         [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            Builder.SetStateMachine(param0);
+            Builder.SetStateMachine(stateMachine);
         }
     }
 
         [StructLayout(LayoutKind.Auto)]
         private struct DeviceListLoader : IAsyncStateMachine
         {
-            public int State12;
+            public int State;
 
             public AsyncTaskMethodBuilder Builder;
 
@@ -219,7 +219,7 @@ internal sealed partial class Launcher : Form
                 {
                     // A state other than 0 means first entry. Only the first entry shows the
                     // searching text and starts the query.
-                    int state = State12;
+                    int state = State;
                     if (state != 0)
                     {
                         Owner.devices.Text = Translate("Procurando controles…");
@@ -263,7 +263,7 @@ internal sealed partial class Launcher : Form
                             }).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                State12 = 0;
+                                State = 0;
                                 Awaiter = awaiter;
                                 Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
@@ -273,7 +273,7 @@ internal sealed partial class Launcher : Form
                         {
                             awaiter = Awaiter;
                             Awaiter = default(TaskAwaiter<string[]>);
-                            State12 = -1;
+                            State = -1;
                         }
                         Devices = awaiter.GetResult();
                         Owner.deviceNames = Devices;
@@ -286,18 +286,18 @@ internal sealed partial class Launcher : Form
                 }
                 catch (Exception exception)
                 {
-                    State12 = -2;
+                    State = -2;
                     Builder.SetException(exception);
                     return;
                 }
-                State12 = -2;
+                State = -2;
                 Builder.SetResult();
             }
 
             [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                Builder.SetStateMachine(param0);
+                Builder.SetStateMachine(stateMachine);
             }
         }
 
@@ -317,7 +317,7 @@ internal sealed partial class Launcher : Form
                 return Enumerable.Select<string, string>(Owner.TvBezelChoices(game), TvBezelName);
             }
 
-            public void StepBezelBack(int step)
+            public void StepBezel(int step)
             {
                 Owner.TvStepBezel(game, step, false);
             }
@@ -403,7 +403,7 @@ internal sealed partial class Launcher : Form
         [StructLayout(LayoutKind.Auto)]
         private struct ControllerRefresher : IAsyncStateMachine
         {
-            public int State13;
+            public int State;
 
             public AsyncVoidMethodBuilder Builder;
 
@@ -416,14 +416,14 @@ internal sealed partial class Launcher : Form
                 try
                 {
                     TaskAwaiter awaiter;
-                    if (State13 != 0)
+                    if (State != 0)
                     {
                         // Refreshes the device list, then repaints the tv view. An exception from
                         // ListDevices goes to the async-void builder.
                         awaiter = Owner.ListDevices().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
-                            State13 = 0;
+                            State = 0;
                             Awaiter = awaiter;
                             Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
@@ -433,25 +433,25 @@ internal sealed partial class Launcher : Form
                     {
                         awaiter = Awaiter;
                         Awaiter = default(TaskAwaiter);
-                        State13 = -1;
+                        State = -1;
                     }
                     awaiter.GetResult();
                     Owner.tv.Invalidate();
                 }
                 catch (Exception exception)
                 {
-                    State13 = -2;
+                    State = -2;
                     Builder.SetException(exception);
                     return;
                 }
-                State13 = -2;
+                State = -2;
                 Builder.SetResult();
             }
 
             [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                Builder.SetStateMachine(param0);
+                Builder.SetStateMachine(stateMachine);
             }
         }
 
@@ -461,7 +461,7 @@ internal sealed partial class Launcher : Form
             // GTRECOMP_RA_SERVER, when set, holds the whole dorequest.php address to call instead.
             private static readonly string Server = Environment.GetEnvironmentVariable("GTRECOMP_RA_SERVER") ?? "https://retroachievements.org/dorequest.php";
 
-            public int State14;
+            public int State;
 
             public AsyncTaskMethodBuilder<Dictionary<string, object>> Builder;
 
@@ -491,27 +491,27 @@ internal sealed partial class Launcher : Form
                 {
                     // Only first entry builds the form and request. Resumed states 0 and 1 reuse
                     // the stored message.
-                    if (State14 != 0 && State14 != 1)
+                    if (State != 0 && State != 1)
                     {
                         FormData = new Dictionary<string, string>();
                         // fields holds alternating name/value pairs, so its length must be even. A
                         // duplicate name makes Dictionary.Add throw.
-                        for (int a = 0; a < fields.Length; a += 2)
+                        for (int i = 0; i < fields.Length; i += 2)
                         {
-                            FormData.Add(fields[a], fields[a + 1]);
+                            FormData.Add(fields[i], fields[i + 1]);
                         }
                         RequestMessage = new HttpRequestMessage(HttpMethod.Post, Server);
                     }
                     try
                     {
-                        if (State14 != 1)
+                        if (State != 1)
                         {
                             TaskAwaiter<HttpResponseMessage> awaiter;
-                            if (State14 == 0)
+                            if (State == 0)
                             {
                                 awaiter = ResponseAwaiter;
                                 ResponseAwaiter = default(TaskAwaiter<HttpResponseMessage>);
-                                State14 = -1;
+                                State = -1;
                             }
                             else
                             {
@@ -520,7 +520,7 @@ internal sealed partial class Launcher : Form
                                 awaiter = raHttp.SendAsync(RequestMessage).GetAwaiter();
                                 if (!awaiter.IsCompleted)
                                 {
-                                    State14 = 0;
+                                    State = 0;
                                     ResponseAwaiter = awaiter;
                                     Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                     // dispose is cleared before each suspension so the finally
@@ -536,7 +536,7 @@ internal sealed partial class Launcher : Form
                         {
                             TaskAwaiter<string> bodyAwaiter;
                             JavaScriptSerializer serializer;
-                            if (State14 != 1)
+                            if (State != 1)
                             {
                                 Serializer = new JavaScriptSerializer();
                                 // RaReplyLimit raises the serializer's JSON length cap so large
@@ -549,7 +549,7 @@ internal sealed partial class Launcher : Form
                                     // The serializer is kept in a field across the await because
                                     // locals do not survive suspension.
                                     PendingSerializer = serializer;
-                                    State14 = 1;
+                                    State = 1;
                                     BodyAwaiter = bodyAwaiter;
                                     Builder.AwaitUnsafeOnCompleted(ref bodyAwaiter, ref this);
                                     dispose = false;
@@ -562,7 +562,7 @@ internal sealed partial class Launcher : Form
                                 PendingSerializer = null;
                                 bodyAwaiter = BodyAwaiter;
                                 BodyAwaiter = default(TaskAwaiter<string>);
-                                State14 = -1;
+                                State = -1;
                             }
                             Result = serializer.Deserialize<Dictionary<string, object>>(bodyAwaiter.GetResult());
                             // A reply counts as success only with a 2xx status and a Success value
@@ -594,25 +594,25 @@ internal sealed partial class Launcher : Form
                 }
                 catch (Exception exception)
                 {
-                    State14 = -2;
+                    State = -2;
                     Builder.SetException(exception);
                     return;
                 }
-                State14 = -2;
+                State = -2;
                 Builder.SetResult(reply);
             }
 
             [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                Builder.SetStateMachine(param0);
+                Builder.SetStateMachine(stateMachine);
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
         private struct ConnectAchievementsState : IAsyncStateMachine
         {
-            public int State15;
+            public int State;
 
             public AsyncTaskMethodBuilder Builder;
 
@@ -642,7 +642,7 @@ internal sealed partial class Launcher : Form
             {
                 try
                 {
-                    int state = State15;
+                    int state = State;
                     // Empty user or password is reported without a network call. The check runs
                     // only on first entry because resumption skips it.
                     if (state != 0 && (user.Length == 0 || password.Length == 0))
@@ -664,7 +664,7 @@ internal sealed partial class Launcher : Form
                                 awaiter = RaRequest(new[] { "r", "login2", "u", user, "p", password }).GetAwaiter();
                                 if (!awaiter.IsCompleted)
                                 {
-                                    State15 = 0;
+                                    State = 0;
                                     Awaiter = awaiter;
                                     Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                     return;
@@ -674,7 +674,7 @@ internal sealed partial class Launcher : Form
                             {
                                 awaiter = Awaiter;
                                 Awaiter = default(TaskAwaiter<Dictionary<string, object>>);
-                                State15 = -1;
+                                State = -1;
                             }
                             Result = awaiter.GetResult();
                             // If the login editor was closed meanwhile, the result is dropped and
@@ -719,25 +719,25 @@ internal sealed partial class Launcher : Form
                 }
                 catch (Exception exception)
                 {
-                    State15 = -2;
+                    State = -2;
                     Builder.SetException(exception);
                     return;
                 }
-                State15 = -2;
+                State = -2;
                 Builder.SetResult();
             }
 
             [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                Builder.SetStateMachine(param0);
+                Builder.SetStateMachine(stateMachine);
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
         private struct AchievementLoader : IAsyncStateMachine
         {
-            public int State16;
+            public int State;
 
             public AsyncVoidMethodBuilder Builder;
 
@@ -767,7 +767,7 @@ internal sealed partial class Launcher : Form
                 {
                     // State 0 resumes after the requests. Otherwise BeginLoading decides whether a
                     // load starts at all.
-                    if (State16 == 0 || BeginLoading())
+                    if (State == 0 || BeginLoading())
                     {
                         // running stays false while suspended so the finally block does not clear
                         // the pending flag early.
@@ -777,7 +777,7 @@ internal sealed partial class Launcher : Form
                             try
                             {
                                 TaskAwaiter<Dictionary<string, object>[]> awaiter;
-                                if (State16 != 0)
+                                if (State != 0)
                                 {
                                     // Both requests are started before awaiting, so they run at
                                     // the same time.
@@ -786,7 +786,7 @@ internal sealed partial class Launcher : Form
                                     awaiter = Task.WhenAll(SetsTask, UnlocksTask).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
-                                        State16 = 0;
+                                        State = 0;
                                         Awaiter = awaiter;
                                         Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                         running = false;
@@ -797,7 +797,7 @@ internal sealed partial class Launcher : Form
                                 {
                                     awaiter = Awaiter;
                                     Awaiter = default(TaskAwaiter<Dictionary<string, object>[]>);
-                                    State16 = -1;
+                                    State = -1;
                                 }
                                 awaiter.GetResult();
                                 // Generation guards against stale replies. If raGeneration changed
@@ -833,11 +833,11 @@ internal sealed partial class Launcher : Form
                 }
                 catch (Exception exception)
                 {
-                    State16 = -2;
+                    State = -2;
                     Builder.SetException(exception);
                     return;
                 }
-                State16 = -2;
+                State = -2;
                 Builder.SetResult();
             }
 
@@ -918,9 +918,9 @@ internal sealed partial class Launcher : Form
             }
 
             [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                Builder.SetStateMachine(param0);
+                Builder.SetStateMachine(stateMachine);
             }
         }
     }

@@ -109,7 +109,7 @@ internal sealed partial class Launcher : Form {
     string GetPlayerTwoName() { return TvPlayer(1); }
 
     void RunAsyncOperation() {
-        ControllerRefresher refresher = new ControllerRefresher { Owner = this, Builder = AsyncVoidMethodBuilder.Create(), State13 = -1 };
+        ControllerRefresher refresher = new ControllerRefresher { Owner = this, Builder = AsyncVoidMethodBuilder.Create(), State = -1 };
         refresher.Builder.Start(ref refresher);
     }
 

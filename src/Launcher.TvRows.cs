@@ -191,7 +191,7 @@ sealed partial class Launcher : Form {
                     Help = GetFullscreenHelp,
                     Value = bezelPicker.CurrentBezelName,
                     Options = bezelPicker.BezelChoiceNames,
-                    Change = bezelPicker.StepBezelBack,
+                    Change = bezelPicker.StepBezel,
                     Activate = bezelPicker.StepBezelForward
                 });
                 // Importing PNG bezels is offered only when game is 1. Other game values show just
