@@ -70,7 +70,7 @@ internal sealed partial class Launcher : Form
 
     private Control PanelPlate(string text, int y, int width, int height, int fontSize, Color accent)
     {
-        Label plate = LabelAt(text, PadDirections, y, width, height, fontSize, Color.White, true);
+        Label plate = LabelAt(text, 15, y, width, height, fontSize, Color.White, true);
         plate.BackColor = Color.Transparent;
         if (!accent.IsEmpty)
         {
@@ -392,9 +392,9 @@ internal sealed partial class Launcher : Form
             }
             return;
         }
-        // Bits 64 and 128 cycle the settings sections; the modulo wraps both ways, and adding
+        // PadPrevious and PadNext cycle the settings sections; the modulo wraps both ways, and adding
         // Length - 1 steps back by one without going negative.
-        if ((pressed & 192) != 0)
+        if ((pressed & (PadPrevious | PadNext)) != 0)
         {
             // A page not in SettingsSections gives -1, which Math.Max treats as the first section.
             int section = Array.IndexOf(SettingsSections, currentPage);
@@ -415,11 +415,11 @@ internal sealed partial class Launcher : Form
         int index = controls.IndexOf(current);
         ComboBox choice = current as ComboBox;
         TrackBar slider = current as TrackBar;
-        // Bits 4 and 8 are left/right: they change the value of a choice, slider or list,
+        // Left and right change the value of a choice, slider or list,
         // otherwise move only to a neighbor in the same 12-pixel row.
-        if ((pressed & 12) != 0)
+        if ((pressed & (PadLeft | PadRight)) != 0)
         {
-            int direction = (pressed & 8) != 0 ? 1 : -1;
+            int direction = (pressed & PadRight) != 0 ? 1 : -1;
             if (choice != null && choice.Items.Count > 0)
             {
                 choice.SelectedIndex = Math.Max(0, Math.Min(choice.Items.Count - 1, choice.SelectedIndex + direction));
@@ -446,20 +446,20 @@ internal sealed partial class Launcher : Form
                 }
             }
         }
-        else if ((pressed & 3) != 0)
+        else if ((pressed & (PadUp | PadDown)) != 0)
         {
             if (choice != null && choice.DroppedDown)
             {
-                int direction = (pressed & 2) != 0 ? 1 : -1;
+                int direction = (pressed & PadDown) != 0 ? 1 : -1;
                 choice.SelectedIndex = Math.Max(0, Math.Min(choice.Items.Count - 1, choice.SelectedIndex + direction));
             }
             else
             {
-                int neighbor = (pressed & 2) != 0 ? Math.Min(controls.Count - 1, index + 1) : Math.Max(0, index - 1);
+                int neighbor = (pressed & PadDown) != 0 ? Math.Min(controls.Count - 1, index + 1) : Math.Max(0, index - 1);
                 FocusSetting(controls[neighbor]);
             }
         }
-        else if ((pressed & 16) != 0)
+        else if ((pressed & PadConfirm) != 0)
         {
             Button button = current as Button;
             CheckBox checkbox = current as CheckBox;
@@ -531,7 +531,7 @@ internal sealed partial class Launcher : Form
         focusRing = new Panel[4];
         for (int i = 0; i < 4; i++)
         {
-            focusRing[i] = new Panel { BackColor = Color.FromArgb(PadPrevious, 170, 255), Visible = false, Enabled = false };
+            focusRing[i] = new Panel { BackColor = Color.FromArgb(64, 170, 255), Visible = false, Enabled = false };
             Controls.Add(focusRing[i]);
         }
     }

@@ -279,10 +279,10 @@ internal sealed partial class Launcher : Form {
         // Sizes are rounded here, but the tabs use the unrounded size. Each distinct size becomes
         // a new cache entry.
         play.Font = MenuFont("Segoe UI", (float)Math.Round(12 * textScale), FontStyle.Bold);
-        if (currentPage == 0) { pages[0].Bounds = new Rectangle(0, 0, width, height); status.Bounds = new Rectangle(width / 4, height / 2, width / 2, PadBack); status.BringToFront(); return; }
+        if (currentPage == 0) { pages[0].Bounds = new Rectangle(0, 0, width, height); status.Bounds = new Rectangle(width / 4, height / 2, width / 2, 32); status.BringToFront(); return; }
         for (int i = 0; i < tabs.Length; i++) tabs[i].Font = MenuFont("Segoe UI", 11 * textScale, i == 0 ? FontStyle.Bold : FontStyle.Regular);
         settingsHeading.Font = MenuFont("Segoe UI", (float)Math.Round(23 * textScale), FontStyle.Regular);
-        int contentWidth = Math.Max(1, width - SettingsX - 20), bottom = height - PadPrevious;
+        int contentWidth = Math.Max(1, width - SettingsX - 20), bottom = height - 64;
         headingLine.Width = footerLine.Width = contentWidth; settingsHeading.Width = contentWidth; footerLine.Top = bottom;
         play.Bounds = new Rectangle(SettingsX + contentWidth - 183, bottom + 10, 183, 43); status.Bounds = new Rectangle(SettingsX, bottom + 10, Math.Max(1, contentWidth - 195), 43);
         dashboardFullscreenButton.Top = bottom + 10;

@@ -138,7 +138,7 @@ internal sealed partial class Launcher : Form
                         break;
                     case 2: // gearwheel (performance): toothed wheel with a center bore.
                         List<PointF> gear = new List<PointF>();
-                        for (int t = 0; t < PadBack; t++)
+                        for (int t = 0; t < 32; t++)
                         {
                             // The angle step is fixed at 32 divisions of the circle.
                             double ang = t * Math.PI * 2 / 32;
@@ -190,7 +190,7 @@ internal sealed partial class Launcher : Form
                 {
                     // Selected card: widening accent glow plus a bright outline.
                     for (int pass = 5; pass >= 1; pass--)
-                        using (Pen glow = new Pen(Color.FromArgb(22 + (5 - pass) * PadDirections, edge), pass * 6 * scale2) { LineJoin = LineJoin.Round })
+                        using (Pen glow = new Pen(Color.FromArgb(22 + (5 - pass) * 15, edge), pass * 6 * scale2) { LineJoin = LineJoin.Round })
                             g.DrawPath(glow, path);
                     using (Pen line = new Pen(Mix(edge, Color.White, 0.45f), Math.Max(2f, 3.2f * scale2)))
                         g.DrawPath(line, path);

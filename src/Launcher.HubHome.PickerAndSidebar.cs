@@ -8,7 +8,7 @@ using System.Windows.Forms;
 internal sealed partial class Launcher : Form {
  private sealed partial class HubHome : Control {
   void PaintGt2Picker(Graphics g) {
-   using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(view, Color.FromArgb(255, PadConfirm, 17, 20), Color.FromArgb(255, 6, 7, 9), System.Drawing.Drawing2D.LinearGradientMode.Vertical)) g.FillRectangle(b, view);
+   using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(view, Color.FromArgb(255, 16, 17, 20), Color.FromArgb(255, 6, 7, 9), System.Drawing.Drawing2D.LinearGradientMode.Vertical)) g.FillRectangle(b, view);
    using (var repulsor = new Pen(Color.FromArgb(14, 255, 255, 255), Math.Max(1f, 2 * scale2))) {
     // The clip keeps the diagonal lines inside their band, and the old clip is put back after
     // them.
@@ -32,7 +32,7 @@ internal sealed partial class Launcher : Form {
     var pts = new[] { cog(a, 800), cog(b, 800), cog(b, 800 - y2), cog(a, 800 - y1) };
     // Opacity fades from 190 to 70 along the arc.
     int alpha = (int)(190 - 120 * a);
-    using (var tooth = new SolidBrush(f % 2 == 0 ? Color.FromArgb(alpha, 168, 26, PadBack) : Color.FromArgb(alpha, 196, 196, 200))) g.FillPolygon(tooth, pts);
+    using (var tooth = new SolidBrush(f % 2 == 0 ? Color.FromArgb(alpha, 168, 26, 32) : Color.FromArgb(alpha, 196, 196, 200))) g.FillPolygon(tooth, pts);
    }
    var hero = Launcher.Hero.Logo2;
    // Draws only the part of the logo image that sits inside its source rectangle.
@@ -50,16 +50,16 @@ internal sealed partial class Launcher : Form {
      // Four passes, widest first, each 7 units wider than the next. Their low alphas add up to a
      // glow that is brightest near the border.
      if (on) for (int e = 4; e >= 1; e--) using (var glow = new Pen(Color.FromArgb(28, GranTurismo2Color), e * 7 * scale2)) g.DrawPath(glow, p);
-     using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(rr, on ? Color.FromArgb(92, 14, 20) : Color.FromArgb(26, 30, 36), on ? Color.FromArgb(24, 8, 10) : Color.FromArgb(14, PadConfirm, 20), System.Drawing.Drawing2D.LinearGradientMode.ForwardDiagonal)) g.FillPath(fill, p);
+     using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(rr, on ? Color.FromArgb(92, 14, 20) : Color.FromArgb(26, 30, 36), on ? Color.FromArgb(24, 8, 10) : Color.FromArgb(14, 16, 20), System.Drawing.Drawing2D.LinearGradientMode.ForwardDiagonal)) g.FillPath(fill, p);
      // Clips the artwork to the rounded card, so the flag and wheel are cut off at its corners.
      var save = g.Clip; g.SetClip(p, System.Drawing.Drawing2D.CombineMode.Intersect);
      if (c == 0) PaintFlag(g, bx, on); else PaintWheel(g, bx, on);
      g.Clip = save; save.Dispose();
-     using (var border = new Pen(on ? GranTurismo2Color : Color.FromArgb(58, PadPrevious, 74), (on ? 3 : 2) * scale2)) g.DrawPath(border, p);
+     using (var border = new Pen(on ? GranTurismo2Color : Color.FromArgb(58, 64, 74), (on ? 3 : 2) * scale2)) g.DrawPath(border, p);
     }
     Italic(g, Launcher.Translate(c == 0 ? "Arcade" : "Simulação"), cardTitle, Brushes.White, PlacePoint(bx + 62, 236), 0.17f);
     using (var txt = new SolidBrush(Color.FromArgb(206, 210, 218))) g.DrawString(Launcher.Translate(c == 0 ? "Corrida rápida e Time Trial" : "Carreira, licenças e garagem"), cardText, txt, PlacePoint(bx + 58, 326));
-    Color mark = on ? GranTurismo2Color : Color.FromArgb(120, PadNext, 140);
+    Color mark = on ? GranTurismo2Color : Color.FromArgb(120, 128, 140);
     using (var fill = new SolidBrush(mark)) g.FillRectangle(fill, PlaceRect(bx + 60, 396, 106, 5));
     using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(PlaceRect(bx + 166, 396, 90, 5), Color.FromArgb(120, mark), Color.FromArgb(0, mark), System.Drawing.Drawing2D.LinearGradientMode.Horizontal)) g.FillRectangle(fill, PlaceRect(bx + 166, 396, 90, 5));
     // Cards 0 and 1 check installedDiscs slots 1 and 2.
@@ -158,9 +158,9 @@ internal sealed partial class Launcher : Form {
   void PaintBackground(Graphics g) {
    var area = Rectangle.Round(view);
    var current = ScaledBackground(selected, area); if (current == null) return;
-   // Fade progress runs from 0 to 1 over 650 ms after fadeStart, and is 1 when fadeFrom is
+   // Fade progress runs from 0 to 1 over FadeMs after fadeStart, and is 1 when fadeFrom is
    // negative, meaning no fade is under way. At 325 ms, t is 0.5.
-   float t = fadeFrom < 0 ? 1 : Math.Min(1, (Environment.TickCount - fadeStart) / 650f);
+   float t = fadeFrom < 0 ? 1 : Math.Min(1, (Environment.TickCount - fadeStart) / (float)FadeMs);
    // Once the fade has finished, the cached bitmap is drawn at its own size, skipping the alpha
    // and scaling work.
    if (t >= 1) { g.DrawImageUnscaled(current, area.X, area.Y); return; }
@@ -197,7 +197,7 @@ internal sealed partial class Launcher : Form {
    var slab = new[] { new PointF(22, top), new PointF(SlabRight(top), top),
     new PointF(SlabRight(bottom), bottom), new PointF(22, bottom) };
    using (var path = ChamferedPolygon(slab, 8)) {
-    using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(22, top), ToScreenPoint(22, bottom), Color.FromArgb(248, 14, PadConfirm, 21), Color.FromArgb(252, 7, 9, 13)))
+    using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(22, top), ToScreenPoint(22, bottom), Color.FromArgb(248, 14, 16, 21), Color.FromArgb(252, 7, 9, 13)))
     using (var etch = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkDownwardDiagonal, Color.FromArgb(14, 255, 255, 255), Color.Transparent))
     using (var edge = new Pen(Color.FromArgb(68, 130, 142, 162), Math.Max(1f, 1.15f * scale2)) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter }) {
      g.FillPath(brush, path); g.FillPath(etch, path); g.DrawPath(edge, path);
@@ -224,10 +224,10 @@ internal sealed partial class Launcher : Form {
      // outside the plate.
      var save = g.Save(); g.SetClip(path, System.Drawing.Drawing2D.CombineMode.Intersect);
      if (active) using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, cy), ToScreenPoint(y, cy),
-         Mix(Color.FromArgb(20, 23, 30), Accent, 0.43f), Mix(Color.FromArgb(14, PadConfirm, 22), Accent, 0.27f))) g.FillPath(fill, path);
+         Mix(Color.FromArgb(20, 23, 30), Accent, 0.43f), Mix(Color.FromArgb(14, 16, 22), Accent, 0.27f))) g.FillPath(fill, path);
      else using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, y0), ToScreenPoint(MenuLeft, y1), Color.FromArgb(28, 31, 38), Color.FromArgb(12, 14, 18))) g.FillPath(fill, path);
      using (var machined = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkDownwardDiagonal,
-         Color.FromArgb(active ? 24 : PadConfirm, 255, 255, 255), Color.Transparent)) g.FillPath(machined, path);
+         Color.FromArgb(active ? 24 : 16, 255, 255, 255), Color.Transparent)) g.FillPath(machined, path);
      using (var glint = new Pen(Color.FromArgb(active ? 95 : 40, 225, 234, 248), Math.Max(1f, 1.1f * scale2)))
       g.DrawLine(glint, ToScreenPoint(39, y0 + 1.2f), ToScreenPoint(y - 8, y0 + 1.2f));
      float rail = active ? 6 : 3.2f;

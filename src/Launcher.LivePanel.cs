@@ -105,7 +105,7 @@ internal sealed partial class Launcher : Form {
                             g.FillRectangle(((row + x) & 1) == 1 ? darkSquare : lightSquare, r.Left + x * cell, y + row * cell, cell + .5f, cell + .5f);
                 }
                 if (left) DrawBezelLogo(g, r, -12, s, game, Color.FromArgb(217, 10, 10, 14));
-                else DrawWordmark(g, r, 12, s, Color.White, false, Color.FromArgb(115, 0, 0, 0), null, null, Color.White, Color.FromArgb(PadNext, 255, 255, 255));
+                else DrawWordmark(g, r, 12, s, Color.White, false, Color.FromArgb(115, 0, 0, 0), null, null, Color.White, Color.FromArgb(128, 255, 255, 255));
                 break;
             case "arena":
                 FillVertical(g, r, 0f, Color.FromArgb(17, 10, 20), 1f, Color.FromArgb(4, 2, 5));
@@ -236,15 +236,15 @@ internal sealed partial class Launcher : Form {
     private void OpenSessionMenu() { if (activeWindow == IntPtr.Zero) return; if (sessionActions.Visible) { sessionActions.Close(); return; } idleSince = DateTime.Now; if (chromeHidden) { chromeHidden = false; LayoutGame(); } sessionActions.Show(sessionMenu, new Point(sessionMenu.Width, sessionMenu.Height), ToolStripDropDownDirection.BelowLeft); }
     private static int LivePanelWidth { get { return ScaleForDpi(300); } }
     private void BuildLivePanel() {
-        AddLocalizedPanelPlate("Painel de jogo", 14, 188, 29, PadDirections, Color.Empty);
-        StyleButton(liveMove, "✥", 211, 14, PadBack, 29, Card); liveMove.AccessibleName = "Mudar a posição do painel";
+        AddLocalizedPanelPlate("Painel de jogo", 14, 188, 29, 15, Color.Empty);
+        StyleButton(liveMove, "✥", 211, 14, 32, 29, Card); liveMove.AccessibleName = "Mudar a posição do painel";
         // Each click advances to the next panel position and wraps after the last one.
         liveMove.Click += delegate { panelPosition.SelectedIndex = (panelPosition.SelectedIndex + 1) % PanelPositions.Length; FocusGame(); }; tip.SetToolTip(liveMove, Translate("Mudar a posição do painel")); livePanel.Controls.Add(liveMove);
-        StyleButton(liveClose, "×", 249, 14, PadBack, 29, Card); liveClose.AccessibleName = "Fechar o painel";
+        StyleButton(liveClose, "×", 249, 14, 32, 29, Card); liveClose.AccessibleName = "Fechar o painel";
         liveClose.Click += delegate { if (overlayOpen) ToggleLivePanel(); }; tip.SetToolTip(liveClose, Translate("Fechar o painel")); livePanel.Controls.Add(liveClose);
-        StyleLabel(liveStatus, Translate("Aguardando o jogo"), PadDirections, 46, 266, 23, 10, Color.FromArgb(173, 185, 204), false); liveStatus.BackColor = Color.Transparent; livePanel.Controls.Add(liveStatus);
+        StyleLabel(liveStatus, Translate("Aguardando o jogo"), 15, 46, 266, 23, 10, Color.FromArgb(173, 185, 204), false); liveStatus.BackColor = Color.Transparent; livePanel.Controls.Add(liveStatus);
         AddLocalizedPanelPlate("VÍDEO", 74, 266, 34, 11, Color.FromArgb(173, 185, 204));
-        StyleButton(liveAspect, LiveAspects[0], PadDirections, 111, 266, 34, Card); liveAspect.Font = new Font("Segoe UI", 10f);
+        StyleButton(liveAspect, LiveAspects[0], 15, 111, 266, 34, Card); liveAspect.Font = new Font("Segoe UI", 10f);
         liveAspectMenu.Renderer = new ToolStripProfessionalRenderer(new LauncherMenuColors());
         liveAspect.Click += delegate {
             while (liveAspectMenu.Items.Count > 0) liveAspectMenu.Items[0].Dispose();
@@ -265,23 +265,23 @@ internal sealed partial class Launcher : Form {
             liveAspectMenu.Show(liveAspect, new Point(0, liveAspect.Height));
         };
         livePanel.Controls.Add(liveAspect);
-        LiveCommand("PGXP", 8, PadDirections, 152, PadNext);
+        LiveCommand("PGXP", 8, 15, 152, 128);
         LiveCommand("Dithering", 9, 151, 152, 130);
-        LiveCommand("Escala inteira", 12, PadDirections, 192, 266);
-        LiveCommand("Recortar bordas", PadDirections, PadDirections, 232, 266);
+        LiveCommand("Escala inteira", 12, 15, 192, 266);
+        LiveCommand("Recortar bordas", 15, 15, 232, 266);
         AddLocalizedPanelPlate("SESSÃO", 275, 266, 34, 11, Color.FromArgb(173, 185, 204));
-        LiveCommand("Pausa", 1, PadDirections, 312, PadNext);
+        LiveCommand("Pausa", 1, 15, 312, 128);
         LiveCommand("Avanço rápido", 2, 151, 312, 130);
-        LiveCommand("Salvar estado", 3, PadDirections, 352, PadNext);
+        LiveCommand("Salvar estado", 3, 15, 352, 128);
         LiveCommand("Carregar", 4, 151, 352, 130);
-        LiveCommand("Próximo slot", 5, PadDirections, 392, 266);
-        StyleLabel(volumeLabel, "Volume · 100%", PadDirections, 438, 266, 24, 10, Color.White, false); volumeLabel.BackColor = Color.Transparent;
-        livePanel.Controls.Add(new RaceDivider { Bounds = new Rectangle(PadDirections, 431, 266, 1) }); livePanel.Controls.Add(volumeLabel);
-        volume.Bounds = new Rectangle(PadDirections, 464, 266, 28); volume.AccessibleName = "Volume do jogo";
+        LiveCommand("Próximo slot", 5, 15, 392, 266);
+        StyleLabel(volumeLabel, "Volume · 100%", 15, 438, 266, 24, 10, Color.White, false); volumeLabel.BackColor = Color.Transparent;
+        livePanel.Controls.Add(new RaceDivider { Bounds = new Rectangle(15, 431, 266, 1) }); livePanel.Controls.Add(volumeLabel);
+        volume.Bounds = new Rectangle(15, 464, 266, 28); volume.AccessibleName = "Volume do jogo";
         volume.ValueChanged += delegate { volumeLabel.Text = string.Format(Translate("Volume · {0}%"), volume.Value); SendGameCommand(13, volume.Value); };
         livePanel.Controls.Add(volume);
-        livePanel.Controls.Add(new RaceDivider { Bounds = new Rectangle(PadDirections, 501, 266, 1) });
-        StyleButton(liveBezelButton, "Moldura lateral", PadDirections, 508, 266, 34, Card); liveBezelButton.AccessibleName = "Selecionar moldura lateral"; liveBezelButton.Font = new Font("Segoe UI", 10f);
+        livePanel.Controls.Add(new RaceDivider { Bounds = new Rectangle(15, 501, 266, 1) });
+        StyleButton(liveBezelButton, "Moldura lateral", 15, 508, 266, 34, Card); liveBezelButton.AccessibleName = "Selecionar moldura lateral"; liveBezelButton.Font = new Font("Segoe UI", 10f);
         liveBezelMenu.Renderer = new ToolStripProfessionalRenderer(new LauncherMenuColors()); liveBezelMenu.ForeColor = Color.White;
         liveBezelButton.Click += delegate { FillBezelMenu(liveBezelMenu.Items); liveBezelMenu.Show(liveBezelButton, new Point(0, 0), ToolStripDropDownDirection.AboveRight); }; livePanel.Controls.Add(liveBezelButton);
         UpdateLiveBezelLabel();
@@ -296,7 +296,7 @@ internal sealed partial class Launcher : Form {
         overlayTimer.Tick += delegate {
             CheckIdleChrome();
             if (activeWindow == IntPtr.Zero) return;
-            StringBuilder info = new StringBuilder(PadSettings);
+            StringBuilder info = new StringBuilder(512);
             // Only titles with this exact prefix are parsed. Other titles, or an empty result from
             // GetWindowText, leave the panel unchanged.
             if (GetWindowText(activeWindow, info, info.Capacity) != 0 && info.ToString().StartsWith("Gran Turismo (static recomp) - ", StringComparison.Ordinal)) {

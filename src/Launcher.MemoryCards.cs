@@ -77,7 +77,7 @@ sealed partial class Launcher : Form {
         catch (ArgumentException) { }
         catch (NotSupportedException) { }
         for (int b = 1; b < 16; b++) {
-            int offset = b * PadNext;
+            int offset = b * 0x80;
             if (data[offset] != 0x51) continue;
             var save = new CardSave();
             int end = offset + 0x0a;
@@ -107,9 +107,9 @@ sealed partial class Launcher : Form {
                 // The walk stops when a frame's state byte is outside the 0x5x in-use range, so a
                 // chain running into a free or damaged frame ends at the last block already
                 // recorded, and on the end marker 0xffff.
-                if ((data[cursor * PadNext] & 0xf0) != 0x50) break;
+                if ((data[cursor * 0x80] & 0xf0) != 0x50) break;
                 save.Blocks.Add(cursor);
-                int next = data[cursor * PadNext + 8] | (data[cursor * PadNext + 9] << 8);
+                int next = data[cursor * 0x80 + 8] | (data[cursor * 0x80 + 9] << 8);
                 if (next == 0xffff) break;
                 cursor = next + 1;
             }
@@ -451,7 +451,7 @@ sealed partial class Launcher : Form {
                     return -1;
             int used = 0;
             for (int block = 1; block <= 15; block++)
-                if ((header[block * PadNext] & 0xf0) == 0x50) used++;
+                if ((header[block * 0x80] & 0xf0) == 0x50) used++;
             return used;
         } catch (IOException) {
             return -1;

@@ -509,10 +509,10 @@ sealed partial class Launcher : Form
             dialog.Controls.AddRange(new Control[] { u, p }); dialog.ActiveControl = u;
             dialog.KeyPreview = true;
             dialog.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Escape) { dialog.DialogResult = DialogResult.Cancel; } else if (e.KeyCode == Keys.Left) { u.Focus(); } else if (e.KeyCode == Keys.Right) { p.Focus(); } };
-            // Controller bits move focus between the two buttons. Back cancels, and bit 16
-            // confirms the focused button. The hook is cleared in finally so later input never
+            // Controller bits move focus between the two buttons. Back cancels, and Confirm
+            // picks the focused button. The hook is cleared in finally so later input never
             // reaches a closed dialog.
-            discRegionController = pressed => { if ((pressed & 4) != 0) { u.Focus(); } if ((pressed & 8) != 0) { p.Focus(); } if ((pressed & PadBack) != 0) { dialog.DialogResult = DialogResult.Cancel; } else if ((pressed & 16) != 0) { dialog.DialogResult = p.Focused ? DialogResult.No : DialogResult.Yes; } };
+            discRegionController = pressed => { if ((pressed & PadLeft) != 0) { u.Focus(); } if ((pressed & PadRight) != 0) { p.Focus(); } if ((pressed & PadBack) != 0) { dialog.DialogResult = DialogResult.Cancel; } else if ((pressed & PadConfirm) != 0) { dialog.DialogResult = p.Focused ? DialogResult.No : DialogResult.Yes; } };
             try
             {
                 switch (dialog.ShowDialog(this))

@@ -177,21 +177,21 @@ internal sealed partial class Launcher : Form {
         private bool PlayStation { get { return device == "Controle PlayStation"; } }
         private bool Generic { get { return device == "Controle genérico"; } }
         /// <summary>
-        /// Action codes are bit values (16 confirm, 32 back, 512, 64, 128, 1024, 2048); anything
-        /// else falls to the start or menu button.
+        /// Action codes are the pad bits (PadConfirm, PadBack, PadSettings, PadPrevious, PadNext,
+        /// PadGamePrevious, PadGameNext); anything else falls to the start or menu button.
         /// </summary>
         private string ButtonName(int action) {
             if (Keyboard) switch (action) {
-                case 16: return "Enter"; case 32: return "Esc"; case 512: return "R"; case 64: return "PgUp"; case 128: return "PgDn"; case 1024: return "1"; case 2048: return "2"; default: return "Enter"; }
+                case PadConfirm: return "Enter"; case PadBack: return "Esc"; case PadSettings: return "R"; case PadPrevious: return "PgUp"; case PadNext: return "PgDn"; case PadGamePrevious: return "1"; case PadGameNext: return "2"; default: return "Enter"; }
             bool ps = PlayStation;
             switch (action) {
-                case 16: return ps ? "ps:cross" : Generic ? "1" : "A";
-                case 32: return ps ? "ps:circle" : Generic ? "2" : "B";
-                case 512: return ps ? "ps:triangle" : Generic ? "4" : "Y";
-                case 64: return ps ? "L1" : Generic ? "L1" : "LB";
-                case 128: return ps ? "R1" : Generic ? "R1" : "RB";
-                case 1024: return ps ? "L2" : Generic ? "L2" : "LT";
-                case 2048: return ps ? "R2" : Generic ? "R2" : "RT";
+                case PadConfirm: return ps ? "ps:cross" : Generic ? "1" : "A";
+                case PadBack: return ps ? "ps:circle" : Generic ? "2" : "B";
+                case PadSettings: return ps ? "ps:triangle" : Generic ? "4" : "Y";
+                case PadPrevious: return ps ? "L1" : Generic ? "L1" : "LB";
+                case PadNext: return ps ? "R1" : Generic ? "R1" : "RB";
+                case PadGamePrevious: return ps ? "L2" : Generic ? "L2" : "LT";
+                case PadGameNext: return ps ? "R2" : Generic ? "R2" : "RT";
                 default: return ps ? "ps:options" : "ps:menu"; }
         }
         private float Glyph(Graphics g, string name, float x, float centerY, float scale) {

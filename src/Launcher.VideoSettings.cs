@@ -355,7 +355,7 @@ internal sealed partial class Launcher : Form {
         loading = true;
         // Profile 3 is the compatibility profile. It is not in the ProfileScale, ProfileFilter or
         // ProfileTexture tables, so it must return before they are indexed.
-        if (profile == 3) {
+        if (profile == CompatibilityProfile) {
             scale.SelectedIndex = Array.IndexOf(InternalScales, 1);
             outputFilter.SelectedIndex = 4;
             textureFilter.SelectedIndex = colorGrade.SelectedIndex = 0;
@@ -388,7 +388,7 @@ internal sealed partial class Launcher : Form {
     /// </summary>
     private int MatchingProfile() {
         if (scale.SelectedIndex == Array.IndexOf(InternalScales, 1) && outputFilter.SelectedIndex == 4 && textureFilter.SelectedIndex == 0 && colorGrade.SelectedIndex == 0 && colorLut == 0 && bloomLevel == 0 && !trueColor.Checked && !pgxp.Checked && !perspectiveTextures.Checked && !smoothHud.Checked && !textureLod.Checked && !gpuAntiAliasing.Checked && !hdTextures.Checked && !races60.Checked && !integerScaling.Checked)
-            return 3;
+            return CompatibilityProfile;
         for (int i = 0; i < ProfileScale.Length; ++i) {
             if (scale.SelectedIndex == ProfileScale[i] && outputFilter.SelectedIndex == ProfileFilter[i] && textureFilter.SelectedIndex == ProfileTexture[i] && colorGrade.SelectedIndex == 1 && colorLut == 0 && (ProfileFilter[i] != 2 || casStrength.SelectedIndex == 1) && trueColor.Checked && pgxp.Checked && perspectiveTextures.Checked && smoothHud.Checked && textureLod.Checked && gpuAntiAliasing.Checked && !integerScaling.Checked)
                 return i;
@@ -414,7 +414,7 @@ internal sealed partial class Launcher : Form {
         // Two threads or fewer drop to compatibility profile 3 when the CPU drives the choice or
         // the last drawing report is the processor fallback (in the interface's language).
         if (processors <= 2 && (ProfileForProcessor || lastDraw == Translate("Última sessão: processador (a placa não pôde desenhar)")))
-            recommendedProfile = 3;
+            recommendedProfile = CompatibilityProfile;
         recommendedReason = (dedicatedGpu ?? recommendedAdapters.FirstOrDefault() ?? "GPU integrada") + " · " + processors + " threads";
         return recommendedProfile;
     }
