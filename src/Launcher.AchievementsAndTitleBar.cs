@@ -107,8 +107,7 @@ internal sealed partial class Launcher : Form {
             raNotice = new NotifyIcon { Icon = SystemIcons.Information, Visible = true, Text = "GT Recomp" };
             // The tray icon must be disposed with the form or it stays in the notification area
             // after exit.
-            EventHandler close = delegate { raNotice.Dispose(); };
-            Disposed += close;
+            Disposed += delegate { raNotice.Dispose(); };
         }
         string[] portuguese;
         string title;
@@ -160,7 +159,7 @@ internal sealed partial class Launcher : Form {
         List<string[]> achievements = raPortuguese.Values.Where(f => f[0] == (game == 1 ? "1" : "2")).ToList();
         if (achievements.Count == 0) { return; }
         rows.Add(TvInfo(game == 1 ? "Conquistas do Gran Turismo" : "Conquistas do Gran Turismo 2", () => achievements.Count + " " + Translate("conquistas"), game == 1 ? "Conecte sua conta para ver as conquistas, registrar as novas e acompanhar o seu progresso." : "Conecte sua conta para ver as conquistas, registrar as novas e acompanhar o seu progresso."));
-        foreach (string[] achievement in achievements) { string[] fields = achievement; rows.Add(new TvRow { Title = uiLanguage == 0 ? fields[5] : fields[3], Help = () => uiLanguage == 0 ? fields[6] : fields[4], BadgeKey = fields[2] + "_lock" }); }
+        foreach (string[] fields in achievements) { rows.Add(new TvRow { Title = uiLanguage == 0 ? fields[5] : fields[3], Help = () => uiLanguage == 0 ? fields[6] : fields[4], BadgeKey = fields[2] + "_lock" }); }
     }
 
     bool HasOnlyEuropeanDiscFor(int game) {
@@ -187,7 +186,7 @@ internal sealed partial class Launcher : Form {
                 raLists.Clear();
                 raStatus.Clear();
                 bool markerSaved = false;
-                bool markerInPlace = false;
+                bool accountRemoved = false;
                 try {
                     Directory.CreateDirectory(DataFolder);
                     // The marker is written before deleting the account file: if deletion fails,
@@ -199,13 +198,13 @@ internal sealed partial class Launcher : Form {
                 foreach (string path in new string[] { RaAccount, RaAccount + ".antes-substituir.bak" }) {
                     try {
                         File.Delete(path);
-                        if (path == RaAccount) { markerInPlace = true; }
+                        if (path == RaAccount) { accountRemoved = true; }
                     } catch (IOException) { removeFailed = true; } catch (UnauthorizedAccessException) { removeFailed = true; }
                 }
                 tv.Rebuild(true);
                 // Warn only when neither the marker exists nor the account file is gone, the case
                 // where the account would return on restart.
-                if (!markerSaved && !markerInPlace) {
+                if (!markerSaved && !accountRemoved) {
                     MessageBox.Show(this, Translate("A saída não pôde ser salva. A conta pode voltar ao reabrir o launcher."), "RetroAchievements", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } else if (removeFailed) {
                     MessageBox.Show(this, Translate("Sessão encerrada. Não foi possível remover todos os arquivos locais da conta."), "RetroAchievements", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -130,12 +130,10 @@ internal sealed partial class Launcher : Form
         {
             foreach (string choice in TvBezelChoices(2))
             {
-                // Copy the loop values so each click handler keeps its own choice.
-                string chosen = choice;
                 ToolStripMenuItem item = new ToolStripMenuItem(Translate(TvBezelName(choice))) { Checked = choice == gt2Bezel, ForeColor = Color.White };
                 item.Click += (s, e) =>
                 {
-                    gt2Bezel = chosen;
+                    gt2Bezel = choice;
                     SaveTvPreferences();
                     UpdateLiveBezelLabel();
                     LayoutGame();
@@ -148,6 +146,7 @@ internal sealed partial class Launcher : Form
         }
         for (int i = 0; i < bezelChoice.Items.Count; i++)
         {
+            // Copy the loop index so each click handler keeps its own choice.
             int index = i;
             ToolStripMenuItem choice = new ToolStripMenuItem(Translate(bezelChoice.Items[i].ToString())) { Checked = i == bezelChoice.SelectedIndex, ForeColor = Color.White };
             choice.Click += (s, e) => { bezelChoice.SelectedIndex = index; FocusGame(); };

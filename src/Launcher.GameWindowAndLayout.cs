@@ -297,30 +297,30 @@ internal sealed partial class Launcher : Form {
         // 3 in the left column and tile 2 in the right.
         bool twoColumns = (body == pages[3] || body == pages[4]) && width >= 840 && tiles.Length == 2;
         bool wide = body == pages[1] && width >= 1120 && tiles.Length == 4;
-        Point scroll = body.AutoScrollPosition; int y = 0, squadY = 0;
+        Point scroll = body.AutoScrollPosition; int y = 0, leftColumnY = 0;
         body.SuspendLayout();
         for (int i = 0; i < tiles.Length; i++) {
             GlassCard tile = tiles[i];
             bool wideTile = twoColumns || (wide && i > 0);
             int half = (width - gap) / 2, column = twoColumns ? i : (wide && i == 2 ? 1 : 0);
-            int left = !wideTile ? width : column == 0 ? half : width - gap - half, height = tile.DesignHeight;
-            if (tile == profileTile && left < 480) height += 84;
-            int scaledHeight = (int)Math.Ceiling(height * textScale), top = wide && i == 3 ? squadY : y;
+            int tileWidth = !wideTile ? width : column == 0 ? half : width - gap - half, height = tile.DesignHeight;
+            if (tile == profileTile && tileWidth < 480) height += 84;
+            int scaledHeight = (int)Math.Ceiling(height * textScale), top = wide && i == 3 ? leftColumnY : y;
             // Adding AutoScrollPosition, which is zero or negative, keeps tiles in the correct
             // place when the panel is scrolled.
-            tile.Bounds = new Rectangle(scroll.X + column * (half + gap), scroll.Y + top, left, scaledHeight);
+            tile.Bounds = new Rectangle(scroll.X + column * (half + gap), scroll.Y + top, tileWidth, scaledHeight);
             tile.LayoutContents(textScale, MenuFont);
             if (tile == profileTile) {
                 Button[] actions = tile.Controls.OfType<Button>().ToArray();
                 // Below 480 px the profile buttons stack in a single column, which is why 84 px
                 // was added to the tile height above.
-                int actionColumns = left >= 480 ? actions.Length : 1;
-                int actionWidth = (left - 42 - (actionColumns - 1) * 9) / actionColumns;
+                int actionColumns = tileWidth >= 480 ? actions.Length : 1;
+                int actionWidth = (tileWidth - 42 - (actionColumns - 1) * 9) / actionColumns;
                 profileSummary.Top = (int)Math.Round((actionColumns > 1 ? 89 : 173) * textScale);
                 for (int action = 0; action < actions.Length; action++) actions[action].Bounds = new Rectangle(21 + action % actionColumns * (actionWidth + 9), (int)Math.Round((49 + action / actionColumns * 42) * textScale), actionWidth, (int)Math.Round(34 * textScale));
                 foreach (Button action in actions) FitText(action, MenuFont);
             }
-            if (wide && i == 1) squadY = top + scaledHeight + gap;
+            if (wide && i == 1) leftColumnY = top + scaledHeight + gap;
             if (!twoColumns && (!wide || i == 0)) y += scaledHeight + gap;
         }
         body.ResumeLayout();
@@ -332,11 +332,11 @@ internal sealed partial class Launcher : Form {
     }
     private static void FitText(Control control, Func<string, float, FontStyle, Font> fontFor) {
         if (string.IsNullOrEmpty(control.Text) || control.Width < 8 || control.Height < 8) return;
-        Tuple<string, Size, Font> last = Tuple.Create(control.Text, control.Size, control.Font);
-        Tuple<string, Size, Font> computed = control.Tag as Tuple<string, Size, Font>;
+        Tuple<string, Size, Font> current = Tuple.Create(control.Text, control.Size, control.Font);
+        Tuple<string, Size, Font> cached = control.Tag as Tuple<string, Size, Font>;
         // Fitting is skipped when the text, size and font object are unchanged since the last fit.
         // The cache is kept in Tag.
-        if (computed != null && computed.Item1 == last.Item1 && computed.Item2 == last.Item2 && ReferenceEquals(computed.Item3, last.Item3)) return;
+        if (cached != null && cached.Item1 == current.Item1 && cached.Item2 == current.Item2 && ReferenceEquals(cached.Item3, current.Item3)) return;
         Font font = control.Font;
         // The font shrinks in 0.5 pt steps down to 80% of its size but never below 7.5 pt. A 12 pt
         // font stops at 9.5 pt.

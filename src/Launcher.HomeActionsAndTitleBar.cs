@@ -31,11 +31,11 @@ internal sealed partial class Launcher : Form
         }
     }
     private sealed class PageShortcut {
-        public PreviewStarter Owner;
+        public PreviewStarter Starter;
         public int index;
 
         public void OnPageClicked(object sender, EventArgs e) {
-            Owner.Owner.ShowPage(index);
+            Starter.Owner.ShowPage(index);
         }
     }
     private sealed partial class HubHome : Control {

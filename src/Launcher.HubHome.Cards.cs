@@ -276,7 +276,7 @@ internal sealed partial class Launcher : Form
             // stepping the name size down if that is not enough.
             float nameEnd = 990f;
             float namePx = 30f;
-            string code = CarCodesHub[selected];
+            string code = CarCodes[selected];
             const float codePx = 16f;
             // The name shrinks one pixel at a time but never below 18 px. At that floor a long
             // name plus code can still run past x = 990.
@@ -311,11 +311,11 @@ internal sealed partial class Launcher : Form
                         new float[] { 0f, 0f, 0f, 1.8f, 0f }, // 1.8x the image's own alpha, clamped
                         new[] { tint.R / 255f, tint.G / 255f, tint.B / 255f, 0f, 1f },
                     }));
-                    RectangleF logoRect = new RectangleF(cover.X + (cover.Width - w) / 2, cover.Y + (cover.Height - h) / 2, w, h);
+                    RectangleF lineRect = new RectangleF(cover.X + (cover.Width - w) / 2, cover.Y + (cover.Height - h) / 2, w, h);
                     // This overload takes three destination points (top-left, top-right,
                     // bottom-left) forming a parallelogram. It is used because it accepts
                     // ImageAttributes.
-                    g.DrawImage(line, new[] { logoRect.Location, new PointF(logoRect.Right, logoRect.Top), new PointF(logoRect.Left, logoRect.Bottom) },
+                    g.DrawImage(line, new[] { lineRect.Location, new PointF(lineRect.Right, lineRect.Top), new PointF(lineRect.Left, lineRect.Bottom) },
                         new RectangleF(0, 0, line.Width, line.Height), GraphicsUnit.Pixel, alpha);
                 }
             }
@@ -338,9 +338,9 @@ internal sealed partial class Launcher : Form
             {
                 for (int row = 0; row < rows.Length; row++)
                 {
-                    float cy2 = rows[row];
-                    g.DrawString(Translate(SpecLabels[row]), labelFont, labelBrush, ToScreenRect(1056, cy2 - 10, 120, 20), labelFmt);
-                    g.DrawString(Translate(Specs[selected][row]), valueFont, valueBrush, ToScreenRect(1096, cy2 - 10, 180, 20), valueFmt);
+                    float rowY = rows[row];
+                    g.DrawString(Translate(SpecLabels[row]), labelFont, labelBrush, ToScreenRect(1056, rowY - 10, 120, 20), labelFmt);
+                    g.DrawString(Translate(Specs[selected][row]), valueFont, valueBrush, ToScreenRect(1096, rowY - 10, 180, 20), valueFmt);
                     // Only rows 1 to 3 carry bars, and they read SpecBars indices 0 to 2.
                     if (row >= 1 && row <= 3)
                     {
@@ -348,13 +348,13 @@ internal sealed partial class Launcher : Form
                         // drawn taller and under the fill, so it shows as a halo.
                         float pct = SpecBars[selected][row - 1];
                         using (SolidBrush track = new SolidBrush(Color.FromArgb(0x1e, 255, 255, 255)))
-                        using (GraphicsPath trackPath = RoundRect(ToScreenRect(1056, cy2 + 9f, 220, 3.5f), 1.7f * scale2))
+                        using (GraphicsPath trackPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220, 3.5f), 1.7f * scale2))
                             g.FillPath(track, trackPath);
                         using (SolidBrush glow = new SolidBrush(Color.FromArgb(70, accent)))
-                        using (GraphicsPath glowPath = RoundRect(ToScreenRect(1056, cy2 + 7.5f, 220 * pct, 6.5f), 3 * scale2))
+                        using (GraphicsPath glowPath = RoundRect(ToScreenRect(1056, rowY + 7.5f, 220 * pct, 6.5f), 3 * scale2))
                             g.FillPath(glow, glowPath);
                         using (SolidBrush fill = new SolidBrush(accent))
-                        using (GraphicsPath fillPath = RoundRect(ToScreenRect(1056, cy2 + 9f, 220 * pct, 3.5f), 1.7f * scale2))
+                        using (GraphicsPath fillPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220 * pct, 3.5f), 1.7f * scale2))
                             g.FillPath(fill, fillPath);
                     }
                 }

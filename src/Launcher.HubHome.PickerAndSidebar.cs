@@ -9,11 +9,11 @@ internal sealed partial class Launcher : Form {
  private sealed partial class HubHome : Control {
   void PaintGt2Picker(Graphics g) {
    using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(view, Color.FromArgb(255, 16, 17, 20), Color.FromArgb(255, 6, 7, 9), System.Drawing.Drawing2D.LinearGradientMode.Vertical)) g.FillRectangle(b, view);
-   using (var repulsor = new Pen(Color.FromArgb(14, 255, 255, 255), Math.Max(1f, 2 * scale2))) {
+   using (var stripe = new Pen(Color.FromArgb(14, 255, 255, 255), Math.Max(1f, 2 * scale2))) {
     // The clip keeps the diagonal lines inside their band, and the old clip is put back after
     // them.
     var clip = g.Clip; g.SetClip(PlaceRect(1250, -60, 760, 300));
-    for (float sx = 1250; sx < 2100; sx += 18f) g.DrawLine(repulsor, PlacePoint(sx, -60), PlacePoint(sx - 300, 300));
+    for (float sx = 1250; sx < 2100; sx += 18f) g.DrawLine(stripe, PlacePoint(sx, -60), PlacePoint(sx - 300, 300));
     g.Clip = clip; clip.Dispose();
    }
    using (var path = new System.Drawing.Drawing2D.GraphicsPath()) {
@@ -214,7 +214,7 @@ internal sealed partial class Launcher : Form {
     // A label too wide for the slab first slides left, but never past x = 98.
     if (width > limit - labelX) labelX = Math.Max(98, limit - width);
     while (labelPx > 14 && SpacedWidth(g, label, "@textsemi", labelPx, 0f) / stretchX > limit - labelX) labelPx -= 0.5f;
-    float y = SlabRight(y0) - MenuRightInset;
+    float plateRight = SlabRight(y0) - MenuRightInset;
     var plate = MenuPlateCorners(i);
     using (var path = ChamferedPolygon(plate, 6)) {
      if (active) for (int pass = 2; pass >= 1; pass--)
@@ -223,13 +223,13 @@ internal sealed partial class Launcher : Form {
      // The fills below are clipped to the plate. The glow drawn above is not clipped, so it spills
      // outside the plate.
      var save = g.Save(); g.SetClip(path, System.Drawing.Drawing2D.CombineMode.Intersect);
-     if (active) using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, cy), ToScreenPoint(y, cy),
+     if (active) using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, cy), ToScreenPoint(plateRight, cy),
          Mix(Color.FromArgb(20, 23, 30), Accent, 0.43f), Mix(Color.FromArgb(14, 16, 22), Accent, 0.27f))) g.FillPath(fill, path);
      else using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, y0), ToScreenPoint(MenuLeft, y1), Color.FromArgb(28, 31, 38), Color.FromArgb(12, 14, 18))) g.FillPath(fill, path);
      using (var machined = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkDownwardDiagonal,
          Color.FromArgb(active ? 24 : 16, 255, 255, 255), Color.Transparent)) g.FillPath(machined, path);
      using (var glint = new Pen(Color.FromArgb(active ? 95 : 40, 225, 234, 248), Math.Max(1f, 1.1f * scale2)))
-      g.DrawLine(glint, ToScreenPoint(39, y0 + 1.2f), ToScreenPoint(y - 8, y0 + 1.2f));
+      g.DrawLine(glint, ToScreenPoint(39, y0 + 1.2f), ToScreenPoint(plateRight - 8, y0 + 1.2f));
      float rail = active ? 6 : 3.2f;
      using (var highlight = new SolidBrush(active ? Accent : Color.FromArgb(95, Accent))) g.FillRectangle(highlight, ToScreenRect(MenuLeft, y0, rail, y1 - y0));
      if (active) using (var bright = new SolidBrush(Mix(Accent, Color.White, 0.42f))) g.FillRectangle(bright, ToScreenRect(MenuLeft, y0 + 8, 2.2f, y1 - y0 - 16));

@@ -76,8 +76,8 @@ sealed partial class Launcher : Form {
         try { shiftJis = System.Text.Encoding.GetEncoding(932); }
         catch (ArgumentException) { }
         catch (NotSupportedException) { }
-        for (int b = 1; b < 16; b++) {
-            int offset = b * 0x80;
+        for (int block = 1; block < 16; block++) {
+            int offset = block * 0x80;
             if (data[offset] != 0x51) continue;
             var save = new CardSave();
             int end = offset + 0x0a;
@@ -86,16 +86,16 @@ sealed partial class Launcher : Form {
             // Product codes of 12 or more characters drop the first two characters and keep the
             // next ten; shorter strings are kept whole.
             save.Code = raw.Length >= 12 ? raw.Substring(2, 10) : raw;
-            // Save data block b starts at b * 0x2000, for example block 3 at 0x6000. The "SC"
+            // The save's data block starts at block * 0x2000, for example block 3 at 0x6000. The "SC"
             // magic marks its title frame, and the title runs from byte 4 up to 0x40 bytes until a
             // NUL.
-            int frame = b * 0x2000;
+            int frame = block * 0x2000;
             if (data[frame] == 'S' && data[frame + 1] == 'C') {
-                int end2 = 0;
-                while (end2 < 0x40 && data[frame + 4 + end2] != 0) end2++;
+                int titleLength = 0;
+                while (titleLength < 0x40 && data[frame + 4 + titleLength] != 0) titleLength++;
                 string title = shiftJis != null
-                    ? shiftJis.GetString(data, frame + 4, end2)
-                    : new string(System.Text.Encoding.ASCII.GetString(data, frame + 4, end2).Where(c => c >= ' ' && c < 127).ToArray());
+                    ? shiftJis.GetString(data, frame + 4, titleLength)
+                    : new string(System.Text.Encoding.ASCII.GetString(data, frame + 4, titleLength).Where(c => c >= ' ' && c < 127).ToArray());
                 title = title.Normalize(NormalizationForm.FormKC);
                 save.Title = new string(title.Where(c => !char.IsControl(c)).ToArray()).Trim();
             }
@@ -103,7 +103,7 @@ sealed partial class Launcher : Form {
             // block number in order; the guard caps the walk at 15 steps, so a looping chain can't
             // spin forever. A stored link of n points at block n+1, because block 0 is the card
             // header.
-            for (int cursor = b, guard = 0; cursor >= 1 && cursor < 16 && guard < 0x0f; guard++) {
+            for (int cursor = block, guard = 0; cursor >= 1 && cursor < 16 && guard < 0x0f; guard++) {
                 // The walk stops when a frame's state byte is outside the 0x5x in-use range, so a
                 // chain running into a free or damaged frame ends at the last block already
                 // recorded, and on the end marker 0xffff.
@@ -403,14 +403,14 @@ sealed partial class Launcher : Form {
                 // side still matches it is the stale one and gets overwritten; when neither side
                 // matches, the user is asked.
                 if (localState == sharedState) { memcardSynced[card - 1] = localState; continue; }
-                bool keepShared, askUser = false;
-                // keepShared true means the local image is written to the folder. So a missing
+                bool keepLocal, askUser = false;
+                // keepLocal true means the local image is written to the folder. So a missing
                 // shared file is filled from local, and a side equal to the last synced
                 // fingerprint is the one replaced.
-                if (sharedImage == null) keepShared = true;
-                else if (localImage == null) keepShared = false;
-                else if (last != "" && sharedState == last) keepShared = true;
-                else if (last != "" && localState == last) keepShared = false;
+                if (sharedImage == null) keepLocal = true;
+                else if (localImage == null) keepLocal = false;
+                else if (last != "" && sharedState == last) keepLocal = true;
+                else if (last != "" && localState == last) keepLocal = false;
                 else {
                     var answer = MessageBox.Show(this, "O cartão " + card + " está diferente no launcher e na pasta " + memcardFolder
                         + ".\n\nSim: usar o da pasta (alterado em " + File.GetLastWriteTime(shared).ToString("dd/MM HH:mm")
@@ -419,12 +419,12 @@ sealed partial class Launcher : Form {
                         "Memory Card", beforeGame ? MessageBoxButtons.YesNoCancel : MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (answer == DialogResult.Cancel) return false;
                     // "No" keeps the launcher's copy, which means writing local over shared, hence
-                    // keepShared is true. Cancel is offered only before a game; after a game one
+                    // keepLocal is true. Cancel is offered only before a game; after a game one
                     // side must be chosen.
-                    keepShared = answer == DialogResult.No; askUser = true;
+                    keepLocal = answer == DialogResult.No; askUser = true;
                 }
                 string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                if (keepShared) {
+                if (keepLocal) {
                     if (sharedImage != null && askUser) File.Copy(shared, Path.Combine(folder, "memcard" + card + ".antes-sincronizar-" + stamp + ".bak"), true);
                     WriteAtomic(shared, localImage); memcardSynced[card - 1] = localState;
                 } else {

@@ -211,8 +211,8 @@ sealed partial class Launcher : Form
         for (int i = 0; i < profileButtons.Count; i++)
         {
             bool selected = matched && i == active;
-            profileButtons[i].BackColor = selected ? Blue : Card;
-            profileButtons[i].FlatAppearance.MouseOverBackColor = ControlPaint.Light(selected ? Blue : Card, 0.18f);
+            profileButtons[i].BackColor = selected ? AccentRed : Card;
+            profileButtons[i].FlatAppearance.MouseOverBackColor = ControlPaint.Light(selected ? AccentRed : Card, 0.18f);
         }
     }
     private int EffectiveRenderDriver()
@@ -294,7 +294,7 @@ sealed partial class Launcher : Form
         {
             dialog.Filter = "Memory Card (*.mcd)|*.mcd"; dialog.FileName = "Gran Turismo - cartão " + slot + ".mcd";
             if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
-            try { string folder = MemoryCardFolder; File.Copy(Path.Combine(folder, "memcard" + slot + ".mcd"), dialog.FileName, true); status.Text = Translate("Cópia do Memory Card exportada."); }
+            try { File.Copy(Path.Combine(MemoryCardFolder, "memcard" + slot + ".mcd"), dialog.FileName, true); status.Text = Translate("Cópia do Memory Card exportada."); }
             catch (IOException error) { status.Text = error.Message; }
             catch (UnauthorizedAccessException error) { status.Text = error.Message; }
         }
@@ -360,11 +360,9 @@ sealed partial class Launcher : Form
     }
     private async Task<bool> ConfirmImportedDisc(string target, int slot)
     {
-        bool pal = false;
         try
         {
             DiscFingerprint fingerprint = new DiscFingerprint(target);
-            pal = slot == DiscPalGt1;
             if (fingerprint.Verify()) { return true; }
             if (fingerprint.SupportsOnlineDatabase &&
                 await GtGcWebApi.TryRecordDiscAsync(Gt1Aliases[0], slot, fingerprint.Sha1, fingerprint.Md5, fingerprint.ByteLength)) { return true; }
@@ -414,8 +412,8 @@ sealed partial class Launcher : Form
         // once. Copying it onto itself would otherwise open the same path for reading and for
         // writing.
         if (input.Equals(target, StringComparison.OrdinalIgnoreCase)) { return target; }
-        // A random name with CreateNewBelow guarantees a fresh file, so a leftover from an earlier
-        // import is never appended to or overwritten.
+        // A random name with FileMode.CreateNew below guarantees a fresh file, so a leftover from
+        // an earlier import is never appended to or overwritten.
         string temporary = Path.Combine(InstallFolder, DiscImportTempPrefix + Guid.NewGuid().ToString("N") + Path.GetExtension(input));
         try
         {
@@ -464,13 +462,13 @@ sealed partial class Launcher : Form
             if (files.Count != 1 || tracks.Count != 1 || !tracks[0].Groups[1].Value.Trim().Equals("MODE2/2352", StringComparison.OrdinalIgnoreCase) ||
                 !Regex.IsMatch(cue, "^[ \\t]*INDEX[ \\t]+01[ \\t]+00:00:00[ \\t]*\\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline))
             { throw new IOException("Use um CUE com uma faixa MODE2/2352 iniciando em 00:00:00."); }
-            string path1 = files[0].Groups[1].Success ? files[0].Groups[1].Value : files[0].Groups[2].Value;
+            string binName = files[0].Groups[1].Success ? files[0].Groups[1].Value : files[0].Groups[2].Value;
             string directory = Path.GetDirectoryName(Path.GetFullPath(path));
             string root = directory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Absolute paths and drive-qualified names in the FILE line are rejected before
             // combining. Path.Combine would otherwise discard the CUE folder entirely.
-            if (Path.IsPathRooted(path1) || path1.IndexOf(':') >= 0) { throw new IOException("O CUE deve referenciar um BIN dentro da pasta do disco."); }
-            path = Path.GetFullPath(Path.Combine(directory, path1));
+            if (Path.IsPathRooted(binName) || binName.IndexOf(':') >= 0) { throw new IOException("O CUE deve referenciar um BIN dentro da pasta do disco."); }
+            path = Path.GetFullPath(Path.Combine(directory, binName));
             // After normalisation the BIN must lie strictly inside the CUE folder. Paths with ".."
             // that climb out fail the prefix test, and a path equal to the folder itself fails the
             // length test.
@@ -502,17 +500,17 @@ sealed partial class Launcher : Form
             dialog.StartPosition = FormStartPosition.CenterParent; dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
             dialog.MaximizeBox = dialog.MinimizeBox = dialog.ShowInTaskbar = false; dialog.BackColor = Color.FromArgb(18, 24, 33); dialog.ForeColor = Color.White;
             dialog.Controls.Add(LabelAt(Translate("Qual versão você quer jogar?"), 18, 12, 375, 30, 11, Color.White, true));
-            LauncherButton u = new LauncherButton(), p = new LauncherButton();
-            StyleButton(u, Translate("Estados Unidos"), 18, 52, 180, 42, Blue);
-            StyleButton(p, Translate("Europa"), 212, 52, 180, 42, Color.FromArgb(137, 36, 53));
-            u.DialogResult = DialogResult.Yes; p.DialogResult = DialogResult.No;
-            dialog.Controls.AddRange(new Control[] { u, p }); dialog.ActiveControl = u;
+            LauncherButton americanButton = new LauncherButton(), europeanButton = new LauncherButton();
+            StyleButton(americanButton, Translate("Estados Unidos"), 18, 52, 180, 42, AccentRed);
+            StyleButton(europeanButton, Translate("Europa"), 212, 52, 180, 42, Color.FromArgb(137, 36, 53));
+            americanButton.DialogResult = DialogResult.Yes; europeanButton.DialogResult = DialogResult.No;
+            dialog.Controls.AddRange(new Control[] { americanButton, europeanButton }); dialog.ActiveControl = americanButton;
             dialog.KeyPreview = true;
-            dialog.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Escape) { dialog.DialogResult = DialogResult.Cancel; } else if (e.KeyCode == Keys.Left) { u.Focus(); } else if (e.KeyCode == Keys.Right) { p.Focus(); } };
+            dialog.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Escape) { dialog.DialogResult = DialogResult.Cancel; } else if (e.KeyCode == Keys.Left) { americanButton.Focus(); } else if (e.KeyCode == Keys.Right) { europeanButton.Focus(); } };
             // Controller bits move focus between the two buttons. Back cancels, and Confirm
             // picks the focused button. The hook is cleared in finally so later input never
             // reaches a closed dialog.
-            discRegionController = pressed => { if ((pressed & PadLeft) != 0) { u.Focus(); } if ((pressed & PadRight) != 0) { p.Focus(); } if ((pressed & PadBack) != 0) { dialog.DialogResult = DialogResult.Cancel; } else if ((pressed & PadConfirm) != 0) { dialog.DialogResult = p.Focused ? DialogResult.No : DialogResult.Yes; } };
+            discRegionController = pressed => { if ((pressed & PadLeft) != 0) { americanButton.Focus(); } if ((pressed & PadRight) != 0) { europeanButton.Focus(); } if ((pressed & PadBack) != 0) { dialog.DialogResult = DialogResult.Cancel; } else if ((pressed & PadConfirm) != 0) { dialog.DialogResult = europeanButton.Focused ? DialogResult.No : DialogResult.Yes; } };
             try
             {
                 switch (dialog.ShowDialog(this))

@@ -121,12 +121,12 @@ sealed partial class Launcher : Form
         {
             tabs[i] = new Button { TextAlign = ContentAlignment.MiddleLeft };
             StyleButton(tabs[i], tabNames[i], 20, 74 + i * 48, 200, 42, Surface);
-            tabs[i].Click += new PageShortcut { Owner = starter, index = i + 1 }.OnPageClicked;
+            tabs[i].Click += new PageShortcut { Starter = starter, index = i + 1 }.OnPageClicked;
         }
         StyleLabel(settingsHeading, Translate("Configurações"), SettingsX, 14, 700, 48, 23F, Color.White, false);
         headingLine = new Panel { Bounds = new Rectangle(SettingsX, 66, 700, 1), BackColor = SettingsDivider };
         footerLine = new Panel { Bounds = new Rectangle(SettingsX, 600, 700, 1), BackColor = SettingsDivider };
-        StyleButton(play, "", SettingsX, 610, 183, 43, Blue);
+        StyleButton(play, "", SettingsX, 610, 183, 43, AccentRed);
         StyleLabel(status, "", SettingsX, 610, 400, 43, 10F, Muted, false);
         StyleButton(dashboardFullscreenButton, "Tela cheia  F11", 20, 610, 200, 43, Card);
         settingsChrome = new List<Control>(tabs) { settingsHeading, headingLine, footerLine, play, dashboardFullscreenButton };
@@ -209,7 +209,7 @@ sealed partial class Launcher : Form
         players.Controls.Add(devices);
         Button search = new LauncherButton();
         StyleButton(search, "Procurar controles", 21, 128, 200, 41, Card);
-        search.Click += delegate { RunAsyncOperation(); };
+        search.Click += delegate { RefreshControllers(); };
         players.Controls.Add(search);
         GlassCard second = Tile(pages[4], "Jogador 2", 468, 0, 468, 130);
         AddToggle(second, enablePlayerTwo, "Ativar controle 2", "Desligue se um segundo controle atrapalhar o primeiro.", 53);

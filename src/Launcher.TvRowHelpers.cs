@@ -35,7 +35,7 @@ internal sealed partial class Launcher : Form {
     }
 
     void CycleBloom() { StepBloom(bloomLevel + 1 < BloomNames.Length ? 1 : -bloomLevel); }
-    static string GetStartupOverlayHelp() { return "Tela em que o launcher abre maximizado; Automático deixa o Windows escolher."; }
+    static string GetMonitorHelp() { return "Tela em que o launcher abre maximizado; Automático deixa o Windows escolher."; }
     // Entries 1 and 2 are panel positions 0 (right) and 1 (left); any other position shows as right.
     int GetStartupOverlayIndex() { return !showOverlayAtStartup.Checked ? 0 : panelPosition.SelectedIndex == 1 ? 2 : 1; }
 
@@ -108,7 +108,7 @@ internal sealed partial class Launcher : Form {
     string GetPlayerOneName() { return TvPlayer(0); }
     string GetPlayerTwoName() { return TvPlayer(1); }
 
-    void RunAsyncOperation() {
+    void RefreshControllers() {
         ControllerRefresher refresher = new ControllerRefresher { Owner = this, Builder = AsyncVoidMethodBuilder.Create(), State = -1 };
         refresher.Builder.Start(ref refresher);
     }

@@ -122,7 +122,7 @@ sealed partial class Launcher : Form {
             case 1:
                 rows.Add(TvGroup("Janela e monitor"));
                 rows.Add(TvToggle("Jogar em tela cheia", fullscreenAtStartup, "Esc volta à janela; Select + Start abre o menu da sessão."));
-                rows.Add(TvChoice("Monitor do launcher", monitorChoice, GetStartupOverlayHelp));
+                rows.Add(TvChoice("Monitor do launcher", monitorChoice, GetMonitorHelp));
                 rows.Add(TvGroup("Durante o jogo"));
                 rows.Add(TvCombined("Painel ao jogar", new[] { "Desligado", "À direita", "À esquerda" },
                     GetStartupOverlayIndex, SetStartupOverlayIndex, GetOverlayHelp, IsStartupOverlayEnabled));
@@ -177,7 +177,7 @@ sealed partial class Launcher : Form {
                 rows.Add(TvInfo("Jogador 1", GetPlayerOneName));
                 rows.Add(TvInfo("Jogador 2", GetPlayerTwoName));
                 rows.Add(TvToggle("Ativar controle 2", enablePlayerTwo, "Desligue se um segundo controle atrapalhar o primeiro."));
-                rows.Add(TvAction("Procurar controles", "Atualizar", RunAsyncOperation, "Use depois de ligar ou trocar um controle."));
+                rows.Add(TvAction("Procurar controles", "Atualizar", RefreshControllers, "Use depois de ligar ou trocar um controle."));
                 rows.Add(TvGroup("Atalhos"));
                 rows.Add(TvInfo("Menu da sessão no jogo", GetSelectStartLabel, "Também abre com Esc no teclado."));
                 rows.Add(TvInfo("Tela cheia", GetFullscreenKeyLabel));

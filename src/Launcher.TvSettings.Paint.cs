@@ -10,18 +10,18 @@ internal sealed partial class Launcher : Form
     {
         private void PaintHeader(Graphics g)
         {
-            var raw = 18 * UiScale;
+            var logoTop = 18 * UiScale;
             var logoHeight = 56 * UiScale;
             var logoWidth = 136 * UiScale;
             // In per-game mode the logo of the game not being edited is drawn at 30% opacity.
-            DrawLogo(g, Hero.Logo, new RectangleF(pad, raw, logoWidth, logoHeight), PerGame && game != 1 ? 0.30f : 1f);
-            DrawLogo(g, Hero.Logo2, new RectangleF(pad + logoWidth + 18 * UiScale, raw, logoWidth, logoHeight), PerGame && game != 2 ? 0.30f : 1f);
+            DrawLogo(g, Hero.Logo, new RectangleF(pad, logoTop, logoWidth, logoHeight), PerGame && game != 1 ? 0.30f : 1f);
+            DrawLogo(g, Hero.Logo2, new RectangleF(pad + logoWidth + 18 * UiScale, logoTop, logoWidth, logoHeight), PerGame && game != 2 ? 0.30f : 1f);
             // The word, right-aligned.
             var word = GetFont2(26, FontStyle.Bold | FontStyle.Italic, "Segoe UI");
             var right = ClientSize.Width - pad;
             var wordWidth = TextWidth(g, "RECOMP", word);
             var gtWidth = TextWidth(g, "GT", word);
-            var wordTop = raw + (logoHeight - word.GetHeight(g)) / 2f;
+            var wordTop = logoTop + (logoHeight - word.GetHeight(g)) / 2f;
             DrawAt(g, "RECOMP", word, SecondaryAccent, right - wordWidth - 4 * UiScale, wordTop);
             // "GT" is placed left of "RECOMP" with a 10-pixel space between the words, both on the
             // logo's vertical centre.
@@ -53,12 +53,12 @@ internal sealed partial class Launcher : Form
                 tabFont = GetFont2(--size, FontStyle.Regular, "@title");
             // The side chevrons are only drawn when no single section is forced and the strip fits
             // at the chosen size.
-            var soloArrows = soloSection < 0 && stripWidth(tabFont) + chevronsWidth <= available;
+            var showChevrons = soloSection < 0 && stripWidth(tabFont) + chevronsWidth <= available;
             var start = pad;
             var center = rowTop + rowHeight / 2f;
-            if (soloArrows)
+            if (showChevrons)
                 start += Glyph(g, ButtonName(PadPrevious), start, center, 0.8f) + 16 * UiScale;
-            var tabBottomLine = tabFont.GetHeight(g);
+            var tabTextHeight = tabFont.GetHeight(g);
             for (var index = 0; index < TvSectionNames.Length; index++)
             {
                 // Hidden tabs still add an empty area so tabAreas keeps one entry per section
@@ -70,12 +70,12 @@ internal sealed partial class Launcher : Form
                 var width = TextWidth(g, TvSectionNames[index], tabFont);
                 tabAreas.Add(new RectangleF(start - 6 * UiScale, rowTop, width + 12 * UiScale, rowHeight));
                 var color = index == section ? Color.White : index == hoverTab ? Color.FromArgb(210, 218, 232) : Dim;
-                DrawAt(g, TvSectionNames[index], tabFont, color, start, center - tabBottomLine / 2f);
+                DrawAt(g, TvSectionNames[index], tabFont, color, start, center - tabTextHeight / 2f);
                 if (index == section) using (var fill = new SolidBrush(Accent))
-                        g.FillRectangle(fill, start, center + tabBottomLine / 2f + 4 * UiScale, width, 3 * UiScale);
+                        g.FillRectangle(fill, start, center + tabTextHeight / 2f + 4 * UiScale, width, 3 * UiScale);
                 start += width + 22 * UiScale;
             }
-            if (soloArrows)
+            if (showChevrons)
                 Glyph(g, ButtonName(PadNext), start - 6 * UiScale, center, 0.8f);
             using (var rule = new Pen(Color.FromArgb(22, 255, 255, 255), Math.Max(1f, UiScale)))
                 g.DrawLine(rule, 0, tabsBottom, ClientSize.Width, tabsBottom);
@@ -85,7 +85,7 @@ internal sealed partial class Launcher : Form
         {
             var top = tabsBottom + 12 * UiScale;
             var pillHeight = 40 * UiScale;
-            var x = (float)pad;
+            var x = pad;
             // Both game pills are cleared first so hit tests find nothing when the per-game picker
             // is not drawn.
             gameAreas[0] = gameAreas[1] = RectangleF.Empty;
@@ -121,7 +121,7 @@ internal sealed partial class Launcher : Form
                 message = owner.GraphicsSummary();
             if (message != "")
             {
-                var messageLeft = (float)(x + 24 * UiScale);
+                var messageLeft = x + 24 * UiScale;
                 Draw(g, message, Fit(g, message, 13, FontStyle.Regular, ClientSize.Width - pad - messageLeft, null),
                     color, new RectangleF(messageLeft, top, Math.Max(10, ClientSize.Width - pad - messageLeft), pillHeight), AlignRight);
             }
@@ -221,8 +221,8 @@ internal sealed partial class Launcher : Form
                         if (art != null)
                             g.DrawImage(art, new RectangleF(area.X + 12 * UiScale, area.Y + (area.Height - artSize) / 2f, artSize, artSize));
                     }
-                    var text = Math.Max(1, TitleRoom(index) - badge);
-                    var title = Fit(g, row.Title, 16.5f, FontStyle.Regular, text, "@semi");
+                    var titleWidth = Math.Max(1, TitleRoom(index) - badge);
+                    var title = Fit(g, row.Title, 16.5f, FontStyle.Regular, titleWidth, "@semi");
                     var titleHeight = title.GetHeight(g);
                     var smallHeight = small.GetHeight(g);
                     if (!string.IsNullOrEmpty(help))
@@ -230,20 +230,20 @@ internal sealed partial class Launcher : Form
                         // Title and help are centred together in the row.
                         var block = titleHeight + helpLines * smallHeight * 1.08f;
                         var top = area.Y + (area.Height - block) / 2f;
-                        Draw(g, row.Title, title, main, new RectangleF(area.X + 22 * UiScale + badge, top, text, titleHeight + 2), AlignLeft);
+                        Draw(g, row.Title, title, main, new RectangleF(area.X + 22 * UiScale + badge, top, titleWidth, titleHeight + 2), AlignLeft);
                         Draw(g, help, small, on ? Soft : Color.FromArgb(120, Soft),
-                            new RectangleF(area.X + 22 * UiScale + badge, top + titleHeight, text, helpLines * smallHeight * 1.08f + 2),
+                            new RectangleF(area.X + 22 * UiScale + badge, top + titleHeight, titleWidth, helpLines * smallHeight * 1.08f + 2),
                             helpLines > 1 ? Wrap : AlignLeft);
                     }
-                    else Draw(g, row.Title, title, main, new RectangleF(area.X + 22 * UiScale + badge, area.Y, text, area.Height), AlignLeft);
+                    else Draw(g, row.Title, title, main, new RectangleF(area.X + 22 * UiScale + badge, area.Y, titleWidth, area.Height), AlignLeft);
                     var current = row.Value();
                     if (row.Change != null && !row.Toggle)
                     {
-                        var side = mine ? Color.FromArgb(230, 255, 255, 255) : Color.FromArgb(120, 255, 255, 255);
+                        var arrowColor = mine ? Color.FromArgb(230, 255, 255, 255) : Color.FromArgb(120, 255, 255, 255);
                         // A disabled row dims the arrows regardless of focus.
-                        side = on ? side : Color.FromArgb(40, 255, 255, 255);
-                        Arrow(g, value.Left + 14 * UiScale, area.Y + area.Height / 2f, -1, side);
-                        Arrow(g, value.Right - 14 * UiScale, area.Y + area.Height / 2f, 1, side);
+                        arrowColor = on ? arrowColor : Color.FromArgb(40, 255, 255, 255);
+                        Arrow(g, value.Left + 14 * UiScale, area.Y + area.Height / 2f, -1, arrowColor);
+                        Arrow(g, value.Right - 14 * UiScale, area.Y + area.Height / 2f, 1, arrowColor);
                         var inner = new RectangleF(value.Left + 30 * UiScale, area.Y, value.Width - 60 * UiScale, area.Height);
                         var label = Fit(g, current, 17, FontStyle.Bold, inner.Width, "@bold");
                         // Rows with a level draw the value above a bar filled to that level.
@@ -261,13 +261,13 @@ internal sealed partial class Launcher : Form
                     {
                         // The switch position depends only on the shown value text being "Ligado";
                         // any other text draws it off.
-                        var on_ = current == "Ligado";
+                        var switchedOn = current == "Ligado";
                         var switchBox = new RectangleF(value.Right - 48 * UiScale, area.Y + area.Height / 2f - 11 * UiScale, 42 * UiScale, 22 * UiScale);
                         // Disabled rows get a flat track whatever the value; only enabled rows
                         // show the accent when on.
-                        Fill(g, switchBox, 11 * UiScale, !on ? Color.FromArgb(30, 255, 255, 255) : (on_ ? Accent : Color.FromArgb(60, 255, 255, 255)));
+                        Fill(g, switchBox, 11 * UiScale, !on ? Color.FromArgb(30, 255, 255, 255) : (switchedOn ? Accent : Color.FromArgb(60, 255, 255, 255)));
                         var dot = 16 * UiScale;
-                        Fill(g, new RectangleF(on_ ? switchBox.Right - dot - 3 * UiScale : switchBox.X + 3 * UiScale, switchBox.Y + 3 * UiScale, dot, dot), dot / 2, on ? Color.White : Color.FromArgb(120, 255, 255, 255));
+                        Fill(g, new RectangleF(switchedOn ? switchBox.Right - dot - 3 * UiScale : switchBox.X + 3 * UiScale, switchBox.Y + 3 * UiScale, dot, dot), dot / 2, on ? Color.White : Color.FromArgb(120, 255, 255, 255));
                         Draw(g, current, Fit(g, current, 15.5f, FontStyle.Bold, value.Width - 62 * UiScale, "@bold"), main,
                             new RectangleF(value.Left, area.Y, value.Width - 58 * UiScale, area.Height), AlignRight);
                     }

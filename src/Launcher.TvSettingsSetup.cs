@@ -327,7 +327,6 @@ internal sealed partial class Launcher : Form
         try
         {
             Directory.CreateDirectory(LauncherDataFolder);
-            string path = TvPreferences;
             string[] lines =
             {
                 "gt2_disc=" + selectedGt2Disc,
@@ -345,7 +344,7 @@ internal sealed partial class Launcher : Form
             };
             // Sync entries are numbered by array position. Loading accepts only indices below the
             // array length, so a shorter array drops the extra entries.
-            File.WriteAllLines(path,
+            File.WriteAllLines(TvPreferences,
                 lines.Concat(memcardSynced.Select((hash, index) => "memcard_global_sync_" + index + "=" + hash)));
         }
         catch (IOException)

@@ -78,8 +78,7 @@ internal sealed partial class Launcher : Form {
             // order. LoadBezelArtwork relies on that index mapping.
             foreach (string path in Directory.GetFiles(BezelsFolder, "*.png").OrderBy(Path.GetFileName, StringComparer.CurrentCultureIgnoreCase)) {
                 bezelFiles.Add(path);
-                string name = Path.GetFileNameWithoutExtension(path);
-                bezelChoice.Items.Add(name);
+                bezelChoice.Items.Add(Path.GetFileNameWithoutExtension(path));
             }
         }
         SelectBezel(selected);
@@ -255,9 +254,8 @@ internal sealed partial class Launcher : Form {
             adapterStatus.Text = "Ao escolher uma placa, o jogo usa Direct3D 11, ou Vulkan (DXVK) se ele estiver selecionado abaixo.";
         }
         metricSpeedometer.Enabled = modern;
-        bool acceleratedTextures = modern;
-        perspectiveTextures.Enabled = acceleratedTextures && pgxp.Checked;
-        videoSync.Enabled = acceleratedTextures;
+        perspectiveTextures.Enabled = modern && pgxp.Checked;
+        videoSync.Enabled = modern;
         textureFilter.Enabled = colorGrade.Enabled = trueColor.Enabled = modern; smoothHud.Enabled = textureLod.Enabled = gpuAntiAliasing.Enabled = modern; hdTextures.Enabled = races60.Enabled = modern;
         // The CAS strength only applies while the output filter is index 2, which DescribeFilter
         // treats as AMD FidelityFX CAS.
@@ -446,7 +444,7 @@ internal sealed partial class Launcher : Form {
         ComboBox combo = (ComboBox)sender;
         // The highlight is applied only to dropdown rows, never to the closed combo's edit area.
         bool selected = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;
-        Color back = !combo.Enabled ? Color.FromArgb(40, 44, 54) : selected ? Blue : Color.FromArgb(31, 36, 47);
+        Color back = !combo.Enabled ? Color.FromArgb(40, 44, 54) : selected ? AccentRed : Color.FromArgb(31, 36, 47);
         using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, e.Bounds);
         // e.Index is -1 when the combo is empty or has no selection, so only the background is
         // drawn.

@@ -53,7 +53,7 @@ sealed partial class Launcher : Form
     private static readonly Color PoleRed = ColorTranslator.FromHtml("#C33A45");
     private static readonly Color SelectedTab = ColorTranslator.FromHtml("#202A3A");
     private static readonly Color SettingsDivider = ColorTranslator.FromHtml("#12161C");
-    private static readonly Color Blue = ColorTranslator.FromHtml("#E63946");
+    private static readonly Color AccentRed = ColorTranslator.FromHtml("#E63946");
 
     /// <summary>
     /// The full path is resolved so the data, game and runtime folders do not depend on the current

@@ -164,7 +164,7 @@ public class SessionTests
         using (var run = new LauncherRun())
         {
             run.Ui(() => ((CheckBox)run["enablePlayerTwo"]).Checked = true);
-            run.Call("RunAsyncOperation");
+            run.Call("RefreshControllers");
             run.WaitUi(() => ((Control)run["devices"]).Text == "Jogador 1 · XInput 1\nJogador 2 · DualShock 4 Wireless Controller");
         }
     }
