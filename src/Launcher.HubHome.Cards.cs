@@ -16,12 +16,12 @@ internal sealed partial class Launcher : Form
             Font font = GetFont(family, px, FontStyle.Regular);
             float width = 0f;
             // A lone space measured with GenericTypographic comes back with almost no width, so
-            // spaces get a fixed advance of 0.34 em instead. Dividing by scale2 turns screen
+            // spaces get a fixed advance of 0.34 em instead. Dividing by pixelScale turns screen
             // pixels back into art pixels.
-            float space = font.Size * 0.34f / scale2;
+            float space = font.Size * 0.34f / pixelScale;
             using (StringFormat sf = (StringFormat)StringFormat.GenericTypographic.Clone())
                 foreach (char ch in text)
-                    width += (ch == ' ' ? space : g.MeasureString(ch.ToString(), font, 10000, sf).Width / scale2) + spacing;
+                    width += (ch == ' ' ? space : g.MeasureString(ch.ToString(), font, 10000, sf).Width / pixelScale) + spacing;
             // Spacing is added after every character, so the last one is taken off again. With
             // empty text this returns -spacing rather than zero.
             return width - spacing; // trailing spacing not counted
@@ -31,7 +31,7 @@ internal sealed partial class Launcher : Form
         private GraphicsPath ChamferedPolygon(PointF[] art, float cut)
         {
             PointF[] pts = Poly(art);
-            float c = cut * scale2;
+            float c = cut * pixelScale;
             GraphicsPath path = new GraphicsPath();
             int n = pts.Length;
             Func<PointF, PointF, float, PointF> towards = (a, b, d) =>
@@ -64,7 +64,7 @@ internal sealed partial class Launcher : Form
         private GraphicsPath RoundedPolygon(PointF[] art, float radius)
         {
             PointF[] pts = Poly(art);
-            float r = radius * scale2;
+            float r = radius * pixelScale;
             GraphicsPath path = new GraphicsPath();
             int n = pts.Length;
             Func<PointF, PointF, float, PointF> towards = (a, b, d) =>
@@ -114,7 +114,7 @@ internal sealed partial class Launcher : Form
         private void PaintIconShape(Graphics g, int which, float cx, float cy, Color color)
         {
             using (SolidBrush brush = new SolidBrush(color))
-            using (Pen pen = new Pen(color, Math.Max(1.5f, 2.6f * scale2)) { LineJoin = LineJoin.Round })
+            using (Pen pen = new Pen(color, Math.Max(1.5f, 2.6f * pixelScale)) { LineJoin = LineJoin.Round })
             {
                 switch (which)
                 {
@@ -176,7 +176,7 @@ internal sealed partial class Launcher : Form
                 // Passes run widest first (50, 36, then 22 art px). The narrow, more opaque pass 1
                 // lands on top, so the darkening is strongest close to the card edge.
                 for (int pass = 3; pass >= 1; pass--)
-                    using (Pen shade = new Pen(Color.FromArgb(pass == 1 ? 0xEB : 0x82, 3, 5, 10), (pass * 14 + 8) * scale2) { LineJoin = LineJoin.Round })
+                    using (Pen shade = new Pen(Color.FromArgb(pass == 1 ? 0xEB : 0x82, 3, 5, 10), (pass * 14 + 8) * pixelScale) { LineJoin = LineJoin.Round })
                         g.DrawPath(shade, body);
             }
             for (int i = 0; i < 2; i++)
@@ -190,9 +190,9 @@ internal sealed partial class Launcher : Form
                 {
                     // Selected card: widening accent glow plus a bright outline.
                     for (int pass = 5; pass >= 1; pass--)
-                        using (Pen glow = new Pen(Color.FromArgb(22 + (5 - pass) * 15, edge), pass * 6 * scale2) { LineJoin = LineJoin.Round })
+                        using (Pen glow = new Pen(Color.FromArgb(22 + (5 - pass) * 15, edge), pass * 6 * pixelScale) { LineJoin = LineJoin.Round })
                             g.DrawPath(glow, path);
-                    using (Pen line = new Pen(Mix(edge, Color.White, 0.45f), Math.Max(2f, 3.2f * scale2)))
+                    using (Pen line = new Pen(Mix(edge, Color.White, 0.45f), Math.Max(2f, 3.2f * pixelScale)))
                         g.DrawPath(line, path);
                 }
                 else
@@ -201,7 +201,7 @@ internal sealed partial class Launcher : Form
                     // brightens on hover.
                     using (SolidBrush dim = new SolidBrush(Color.FromArgb(hoverCard == i ? 45 : 105, 2, 4, 9)))
                         g.FillPath(dim, path);
-                    using (Pen line = new Pen(Color.FromArgb(hoverCard == i ? 170 : 95, 145, 155, 171), Math.Max(1.5f, 2f * scale2)))
+                    using (Pen line = new Pen(Color.FromArgb(hoverCard == i ? 170 : 95, 145, 155, 171), Math.Max(1.5f, 2f * pixelScale)))
                         g.DrawPath(line, path);
                 }
                 if (i == 1)
@@ -211,7 +211,7 @@ internal sealed partial class Launcher : Form
             // Slide dots, the selected one in the accent color.
             for (int i = 0; i < 2; i++)
                 using (SolidBrush dot = new SolidBrush(i == selected ? Accent : Color.FromArgb(120, 0x8c, 0x94, 0xa0)))
-                    using (GraphicsPath pill = RoundRect(ToScreenRect(862 + i * 70, 636, 60, 8), 4 * scale2))
+                    using (GraphicsPath pill = RoundRect(ToScreenRect(862 + i * 70, 636, 60, 8), 4 * pixelScale))
                         g.FillPath(dot, pill);
         }
 
@@ -222,13 +222,13 @@ internal sealed partial class Launcher : Form
             SizeF size = g.MeasureString(text, font);
             // The pill is the measured text width in art pixels plus 16 px of padding. Its height
             // is fixed at 26.
-            float w = size.Width / scale2 + 16, h = 26;
+            float w = size.Width / pixelScale + 16, h = 26;
             RectangleF rect = ToScreenRect(right - w, cy - h / 2, w, h);
-            using (GraphicsPath pill = RoundRect(rect, 6f * scale2))
+            using (GraphicsPath pill = RoundRect(rect, 6f * pixelScale))
             {
                 using (SolidBrush fill = new SolidBrush(Color.FromArgb(225, Mix(Color.Black, color, 0.55f))))
                     g.FillPath(fill, pill);
-                using (Pen line = new Pen(Mix(color, Color.White, 0.4f), Math.Max(1f, 1.4f * scale2)))
+                using (Pen line = new Pen(Mix(color, Color.White, 0.4f), Math.Max(1f, 1.4f * pixelScale)))
                     g.DrawPath(line, pill);
             }
             using (StringFormat cfmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
@@ -242,8 +242,8 @@ internal sealed partial class Launcher : Form
             // Corner brackets: a faint wide accent stroke under a lighter thin line.
             foreach (float[] c in new[] { new[] { 500f, 688f, 474f, 846f }, new[] { 1316f, 688f, 1290f, 842f } })
             {
-                using (Pen shade = new Pen(Color.FromArgb(0x46, accent), 8 * scale2)) g.DrawLine(shade, ToScreenPoint(c[0], c[1]), ToScreenPoint(c[2], c[3]));
-                using (Pen stroke = new Pen(hi, Math.Max(1.5f, 2.6f * scale2))) g.DrawLine(stroke, ToScreenPoint(c[0], c[1]), ToScreenPoint(c[2], c[3]));
+                using (Pen shade = new Pen(Color.FromArgb(0x46, accent), 8 * pixelScale)) g.DrawLine(shade, ToScreenPoint(c[0], c[1]), ToScreenPoint(c[2], c[3]));
+                using (Pen stroke = new Pen(hi, Math.Max(1.5f, 2.6f * pixelScale))) g.DrawLine(stroke, ToScreenPoint(c[0], c[1]), ToScreenPoint(c[2], c[3]));
             }
 
             // Per-car logo, fitted and centered within its lane.
@@ -288,7 +288,7 @@ internal sealed partial class Launcher : Form
             SpacedText(g, code, "@tech", codePx, nameStart + nameWidth + 14, 718, Mix(Accent, Color.White, 0.35f), 1f);
 
             // Rounded frame with a dark vertical gradient behind the per-car line art.
-            using (GraphicsPath frame = RoundRect(ToScreenRect(508, 750, 490, 94), 7 * scale2))
+            using (GraphicsPath frame = RoundRect(ToScreenRect(508, 750, 490, 94), 7 * pixelScale))
             {
                 using (LinearGradientBrush frameFill = new LinearGradientBrush(ToScreenRect(508, 750, 490, 94), Color.FromArgb(242, 0x12, 0x14, 0x19), Color.FromArgb(242, 0x0a, 0x0b, 0x0e), LinearGradientMode.Vertical))
                     g.FillPath(frameFill, frame);
@@ -322,7 +322,7 @@ internal sealed partial class Launcher : Form
 
             // Spec panel: dark plate with label / value rows; rows 1 to 3 get bars with a
             // faint track and an accent glow on their fills.
-            using (GraphicsPath panel = RoundRect(ToScreenRect(1044, 716, 240, 134), 6 * scale2))
+            using (GraphicsPath panel = RoundRect(ToScreenRect(1044, 716, 240, 134), 6 * pixelScale))
             {
                 using (SolidBrush plate = new SolidBrush(Color.FromArgb(0xeb, 12, 14, 18)))
                     g.FillPath(plate, panel);
@@ -348,13 +348,13 @@ internal sealed partial class Launcher : Form
                         // drawn taller and under the fill, so it shows as a halo.
                         float pct = SpecBars[selected][row - 1];
                         using (SolidBrush track = new SolidBrush(Color.FromArgb(0x1e, 255, 255, 255)))
-                        using (GraphicsPath trackPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220, 3.5f), 1.7f * scale2))
+                        using (GraphicsPath trackPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220, 3.5f), 1.7f * pixelScale))
                             g.FillPath(track, trackPath);
                         using (SolidBrush glow = new SolidBrush(Color.FromArgb(70, accent)))
-                        using (GraphicsPath glowPath = RoundRect(ToScreenRect(1056, rowY + 7.5f, 220 * pct, 6.5f), 3 * scale2))
+                        using (GraphicsPath glowPath = RoundRect(ToScreenRect(1056, rowY + 7.5f, 220 * pct, 6.5f), 3 * pixelScale))
                             g.FillPath(glow, glowPath);
                         using (SolidBrush fill = new SolidBrush(accent))
-                        using (GraphicsPath fillPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220 * pct, 3.5f), 1.7f * scale2))
+                        using (GraphicsPath fillPath = RoundRect(ToScreenRect(1056, rowY + 9f, 220 * pct, 3.5f), 1.7f * pixelScale))
                             g.FillPath(fill, fillPath);
                     }
                 }
@@ -371,7 +371,7 @@ internal sealed partial class Launcher : Form
         {
             Font font = GetFont("@bold", px, FontStyle.Bold);
             using (StringFormat sf = (StringFormat)StringFormat.GenericTypographic.Clone())
-                return g.MeasureString(text, font, 10000, sf).Width / scale2;
+                return g.MeasureString(text, font, 10000, sf).Width / pixelScale;
         }
     }
 }

@@ -9,7 +9,7 @@ internal sealed partial class Launcher : Form {
  private sealed partial class HubHome : Control {
   void PaintGt2Picker(Graphics g) {
    using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(view, Color.FromArgb(255, 16, 17, 20), Color.FromArgb(255, 6, 7, 9), System.Drawing.Drawing2D.LinearGradientMode.Vertical)) g.FillRectangle(b, view);
-   using (var stripe = new Pen(Color.FromArgb(14, 255, 255, 255), Math.Max(1f, 2 * scale2))) {
+   using (var stripe = new Pen(Color.FromArgb(14, 255, 255, 255), Math.Max(1f, 2 * pixelScale))) {
     // The clip keeps the diagonal lines inside their band, and the old clip is put back after
     // them.
     var clip = g.Clip; g.SetClip(PlaceRect(1250, -60, 760, 300));
@@ -20,7 +20,7 @@ internal sealed partial class Launcher : Form {
     path.AddEllipse(PlaceRect(-500, 560, 1300, 420));
     using (var b = new System.Drawing.Drawing2D.PathGradientBrush(path)) { b.CenterColor = Color.FromArgb(60, 160, 18, 26); b.SurroundColors = new[] { Color.FromArgb(0, 160, 18, 26) }; g.FillPath(b, path); }
    }
-   using (var seat = new Pen(Color.FromArgb(55, 150, 150, 160), Math.Max(1f, 2.5f * scale2))) g.DrawBezier(seat, PlacePoint(1520, 560), PlacePoint(1600, 610), PlacePoint(1380, 600), PlacePoint(1180, 700));
+   using (var seat = new Pen(Color.FromArgb(55, 150, 150, 160), Math.Max(1f, 2.5f * pixelScale))) g.DrawBezier(seat, PlacePoint(1520, 560), PlacePoint(1600, 610), PlacePoint(1380, 600), PlacePoint(1180, 700));
    // Maps t from 0 to 1 onto an arc from 0.42 to 1.32 radians around a centre far down and to the
    // right.
    Func<float, float, PointF> cog = (t, r) => { double a = 0.42 + t * 0.9; return PlacePoint(2060 - (float)(Math.Cos(a) * r), 1290 - (float)(Math.Sin(a) * r)); };
@@ -46,16 +46,16 @@ internal sealed partial class Launcher : Form {
     var rr = ToScreenRect(cr.X, cr.Y, cr.Width, cr.Height);
     float bx = c == 0 ? 78 : 978;
     bool on = c == gt2Mode;
-    using (var p = RoundRect(rr, 12 * scale2)) {
+    using (var p = RoundRect(rr, 12 * pixelScale)) {
      // Four passes, widest first, each 7 units wider than the next. Their low alphas add up to a
      // glow that is brightest near the border.
-     if (on) for (int e = 4; e >= 1; e--) using (var glow = new Pen(Color.FromArgb(28, GranTurismo2Color), e * 7 * scale2)) g.DrawPath(glow, p);
+     if (on) for (int e = 4; e >= 1; e--) using (var glow = new Pen(Color.FromArgb(28, GranTurismo2Color), e * 7 * pixelScale)) g.DrawPath(glow, p);
      using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(rr, on ? Color.FromArgb(92, 14, 20) : Color.FromArgb(26, 30, 36), on ? Color.FromArgb(24, 8, 10) : Color.FromArgb(14, 16, 20), System.Drawing.Drawing2D.LinearGradientMode.ForwardDiagonal)) g.FillPath(fill, p);
      // Clips the artwork to the rounded card, so the flag and wheel are cut off at its corners.
      var save = g.Clip; g.SetClip(p, System.Drawing.Drawing2D.CombineMode.Intersect);
      if (c == 0) PaintFlag(g, bx, on); else PaintWheel(g, bx, on);
      g.Clip = save; save.Dispose();
-     using (var border = new Pen(on ? GranTurismo2Color : Color.FromArgb(58, 64, 74), (on ? 3 : 2) * scale2)) g.DrawPath(border, p);
+     using (var border = new Pen(on ? GranTurismo2Color : Color.FromArgb(58, 64, 74), (on ? 3 : 2) * pixelScale)) g.DrawPath(border, p);
     }
     Italic(g, Launcher.Translate(c == 0 ? "Arcade" : "Simulação"), cardTitle, Brushes.White, PlacePoint(bx + 62, 236), 0.17f);
     using (var txt = new SolidBrush(Color.FromArgb(206, 210, 218))) g.DrawString(Launcher.Translate(c == 0 ? "Corrida rápida e Time Trial" : "Carreira, licenças e garagem"), cardText, txt, PlacePoint(bx + 58, 326));
@@ -64,14 +64,14 @@ internal sealed partial class Launcher : Form {
     using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(PlaceRect(bx + 166, 396, 90, 5), Color.FromArgb(120, mark), Color.FromArgb(0, mark), System.Drawing.Drawing2D.LinearGradientMode.Horizontal)) g.FillRectangle(fill, PlaceRect(bx + 166, 396, 90, 5));
     // Cards 0 and 1 check installedDiscs slots 1 and 2.
     bool available = System.IO.File.Exists(owner.installedDiscs[c + 1]);
-    using (var disc = new Pen(Color.FromArgb(220, 224, 230), 2.2f * scale2))
-    using (var d = RoundRect(PlaceRect(bx + 61, 438, 44, 30), 7 * scale2)) { g.DrawPath(disc, d); g.DrawLine(disc, PlacePoint(bx + 61, 456), PlacePoint(bx + 105, 456)); using (var hole = new SolidBrush(Color.FromArgb(220, 224, 230))) g.FillEllipse(hole, PlaceRect(bx + 92, 459, 6, 6)); }
+    using (var disc = new Pen(Color.FromArgb(220, 224, 230), 2.2f * pixelScale))
+    using (var d = RoundRect(PlaceRect(bx + 61, 438, 44, 30), 7 * pixelScale)) { g.DrawPath(disc, d); g.DrawLine(disc, PlacePoint(bx + 61, 456), PlacePoint(bx + 105, 456)); using (var hole = new SolidBrush(Color.FromArgb(220, 224, 230))) g.FillEllipse(hole, PlaceRect(bx + 92, 459, 6, 6)); }
     using (var txt = new SolidBrush(available ? Color.White : Color.FromArgb(255, 120, 120))) g.DrawString(Launcher.Translate(available ? "Disco disponível" : "Disco ausente"), cardState, txt, PlacePoint(bx + 122, 436));
    }
    Font hint = GetFont("@textsemi", 26.17954f, FontStyle.Regular);
    float x = 80.28393f, y = 628.8862f;
    using (var textBrush = new SolidBrush(Color.FromArgb(206, 212, 222)))
-   using (var separator = new Pen(Color.FromArgb(110, 200, 210, 225), Math.Max(1f, 1.3f * scale2))) {
+   using (var separator = new Pen(Color.FromArgb(110, 200, 210, 225), Math.Max(1f, 1.3f * pixelScale))) {
     bool controller = device.StartsWith("Controle");
     string[] labels = { "Selecionar", "Jogar", "Voltar" };
     for (int i = 0; i < labels.Length; i++) {
@@ -82,13 +82,13 @@ internal sealed partial class Launcher : Form {
       // Centres the glyph text vertically on y. The x and y are converted separately because only
       // one of each is needed.
       g.DrawString(arrows, hint, Brushes.White, ToScreenPoint(x, 0).X, ToScreenPoint(0, y).Y - arrowSize.Height / 2f);
-      // Widths are divided by scale2 to turn screen pixels back into layout units before x
+      // Widths are divided by pixelScale to turn screen pixels back into layout units before x
       // advances.
-      glyphW = arrowSize.Width / scale2;
+      glyphW = arrowSize.Width / pixelScale;
      } else glyphW = PaintGlyph(g, i == 1 ? PadConfirm : PadBack, x, y);
      var txtSize = g.MeasureString(Launcher.Translate(labels[i]), hint);
      g.DrawString(Launcher.Translate(labels[i]), hint, textBrush, ToScreenPoint(x + glyphW + 12, 0).X, ToScreenPoint(0, y).Y - txtSize.Height / 2f);
-     x += glyphW + 12 + txtSize.Width / scale2 + 24;
+     x += glyphW + 12 + txtSize.Width / pixelScale + 24;
      // A separator is drawn only between the three hints, not after the last one.
      if (i < 2) { g.DrawLine(separator, ToScreenPoint(x, y - 13), ToScreenPoint(x, y + 13)); x += 26; }
     }
@@ -109,17 +109,17 @@ internal sealed partial class Launcher : Form {
   }
   void PaintWheel(Graphics g, float ox, bool on) {
    int a = on ? 150 : 110;
-   using (var charcoal = new Pen(Color.FromArgb(a, 70, 74, 82), 22.688936f * scale2))
+   using (var charcoal = new Pen(Color.FromArgb(a, 70, 74, 82), 22.688936f * pixelScale))
    using (var hub = new SolidBrush(Color.FromArgb(a, 34, 36, 42)))
-   using (var edge = new Pen(Color.FromArgb(a, 120, 124, 132), 2 * scale2)) {
+   using (var edge = new Pen(Color.FromArgb(a, 120, 124, 132), 2 * pixelScale)) {
     g.DrawEllipse(charcoal, PlaceRect(ox + 580, 210, 360, 360));
     g.FillEllipse(hub, PlaceRect(ox + 700, 370, 130, 120));
     g.DrawLine(charcoal, PlacePoint(ox + 600, 420), PlacePoint(ox + 705, 420));
     g.DrawLine(charcoal, PlacePoint(ox + 765, 480), PlacePoint(ox + 765, 560));
     g.DrawEllipse(edge, PlaceRect(ox + 700, 230, 190, 190));
     // Nine short ticks are spaced 0.16π apart, starting at 0.85π.
-    for (int s = 0; s < 9; s++) { double ang = Math.PI * (0.85 + s * 0.16); PointF c = PlacePoint(ox + 795, 325); float inner = 74.17536f * scale2, outer = 61.085594f * scale2; g.DrawLine(edge, c.X + (float)Math.Cos(ang) * inner, c.Y + (float)Math.Sin(ang) * inner, c.X + (float)Math.Cos(ang) * outer, c.Y + (float)Math.Sin(ang) * outer); }
-    using (var rest = new Pen(Color.FromArgb(a, GranTurismo2Color), 2.5f * scale2)) g.DrawLine(rest, PlacePoint(ox + 795, 325), PlacePoint(ox + 850, 300));
+    for (int s = 0; s < 9; s++) { double ang = Math.PI * (0.85 + s * 0.16); PointF c = PlacePoint(ox + 795, 325); float inner = 74.17536f * pixelScale, outer = 61.085594f * pixelScale; g.DrawLine(edge, c.X + (float)Math.Cos(ang) * inner, c.Y + (float)Math.Sin(ang) * inner, c.X + (float)Math.Cos(ang) * outer, c.Y + (float)Math.Sin(ang) * outer); }
+    using (var rest = new Pen(Color.FromArgb(a, GranTurismo2Color), 2.5f * pixelScale)) g.DrawLine(rest, PlacePoint(ox + 795, 325), PlacePoint(ox + 850, 300));
    }
   }
   void PaintSeams(Graphics g) {
@@ -199,7 +199,7 @@ internal sealed partial class Launcher : Form {
    using (var path = ChamferedPolygon(slab, 8)) {
     using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(22, top), ToScreenPoint(22, bottom), Color.FromArgb(248, 14, 16, 21), Color.FromArgb(252, 7, 9, 13)))
     using (var etch = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkDownwardDiagonal, Color.FromArgb(14, 255, 255, 255), Color.Transparent))
-    using (var edge = new Pen(Color.FromArgb(68, 130, 142, 162), Math.Max(1f, 1.15f * scale2)) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter }) {
+    using (var edge = new Pen(Color.FromArgb(68, 130, 142, 162), Math.Max(1f, 1.15f * pixelScale)) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter }) {
      g.FillPath(brush, path); g.FillPath(etch, path); g.DrawPath(edge, path);
     }
    }
@@ -218,7 +218,7 @@ internal sealed partial class Launcher : Form {
     var plate = MenuPlateCorners(i);
     using (var path = ChamferedPolygon(plate, 6)) {
      if (active) for (int pass = 2; pass >= 1; pass--)
-        using (var glow = new Pen(Color.FromArgb(pass == 2 ? 24 : 48, Accent), (pass * 5.5f + 2) * scale2) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter })
+        using (var glow = new Pen(Color.FromArgb(pass == 2 ? 24 : 48, Accent), (pass * 5.5f + 2) * pixelScale) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter })
          g.DrawPath(glow, path);
      // The fills below are clipped to the plate. The glow drawn above is not clipped, so it spills
      // outside the plate.
@@ -228,14 +228,14 @@ internal sealed partial class Launcher : Form {
      else using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(ToScreenPoint(MenuLeft, y0), ToScreenPoint(MenuLeft, y1), Color.FromArgb(28, 31, 38), Color.FromArgb(12, 14, 18))) g.FillPath(fill, path);
      using (var machined = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkDownwardDiagonal,
          Color.FromArgb(active ? 24 : 16, 255, 255, 255), Color.Transparent)) g.FillPath(machined, path);
-     using (var glint = new Pen(Color.FromArgb(active ? 95 : 40, 225, 234, 248), Math.Max(1f, 1.1f * scale2)))
+     using (var glint = new Pen(Color.FromArgb(active ? 95 : 40, 225, 234, 248), Math.Max(1f, 1.1f * pixelScale)))
       g.DrawLine(glint, ToScreenPoint(39, y0 + 1.2f), ToScreenPoint(plateRight - 8, y0 + 1.2f));
      float rail = active ? 6 : 3.2f;
      using (var highlight = new SolidBrush(active ? Accent : Color.FromArgb(95, Accent))) g.FillRectangle(highlight, ToScreenRect(MenuLeft, y0, rail, y1 - y0));
      if (active) using (var bright = new SolidBrush(Mix(Accent, Color.White, 0.42f))) g.FillRectangle(bright, ToScreenRect(MenuLeft, y0 + 8, 2.2f, y1 - y0 - 16));
      g.Restore(save);
      var border = active ? Mix(Accent, Color.White, .25f) : firm ? Mix(Accent, Color.FromArgb(84, 92, 106), .45f) : Color.FromArgb(84, 92, 106);
-     using (var edge = new Pen(border, Math.Max(1f, (active ? 1.85f : 1.15f) * scale2)) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter })
+     using (var edge = new Pen(border, Math.Max(1f, (active ? 1.85f : 1.15f) * pixelScale)) { LineJoin = System.Drawing.Drawing2D.LineJoin.Miter })
       g.DrawPath(edge, path);
     }
     var iconColor = active ? Color.White : Color.FromArgb(218, 222, 230);
@@ -265,15 +265,15 @@ internal sealed partial class Launcher : Form {
     foreach (char ch in text) {
      // Spaces advance by a fixed 0.34 of the font size, because typographic measuring of a lone
      // space gives no usable width.
-     if (ch == ' ') { cx += space + spacing * scale2; continue; }
+     if (ch == ' ') { cx += space + spacing * pixelScale; continue; }
      string s = ch.ToString();
      g.DrawString(s, font, b, cx, ty, f);
      // Each character is measured on its own so the extra spacing can be added between characters.
-     cx += g.MeasureString(s, font, 10000, f).Width + spacing * scale2;
+     cx += g.MeasureString(s, font, 10000, f).Width + spacing * pixelScale;
     }
     // Returns the width in layout units. The trailing spacing is removed, so it covers the text
     // alone.
-    return (cx - ToScreenPoint(x, 0).X) / scale2 - spacing;
+    return (cx - ToScreenPoint(x, 0).X) / pixelScale - spacing;
    }
   }
  }

@@ -53,7 +53,7 @@ internal sealed partial class Launcher : Form {
         private float stretchX = 1f;
         private float stretchY = 1f;
         private RectangleF view;
-        private float scale2;
+        private float pixelScale;
         private static FontFamily techSemi, techBold, textMedium, textSemi;
         private static bool hubFontsReady;
         private RectangleF discImportAction;

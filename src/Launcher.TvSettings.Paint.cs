@@ -17,7 +17,7 @@ internal sealed partial class Launcher : Form
             DrawLogo(g, Hero.Logo, new RectangleF(pad, logoTop, logoWidth, logoHeight), PerGame && game != 1 ? 0.30f : 1f);
             DrawLogo(g, Hero.Logo2, new RectangleF(pad + logoWidth + 18 * UiScale, logoTop, logoWidth, logoHeight), PerGame && game != 2 ? 0.30f : 1f);
             // The word, right-aligned.
-            var word = GetFont2(26, FontStyle.Bold | FontStyle.Italic, "Segoe UI");
+            var word = GetFont(26, FontStyle.Bold | FontStyle.Italic, "Segoe UI");
             var right = ClientSize.Width - pad;
             var wordWidth = TextWidth(g, "RECOMP", word);
             var gtWidth = TextWidth(g, "GT", word);
@@ -38,7 +38,7 @@ internal sealed partial class Launcher : Form
             // widths are used to plan the strip.
             var chevronsWidth = Glyph(g, ButtonName(PadPrevious), -1000, 0, 0.8f) + Glyph(g, ButtonName(PadNext), -1000, 0, 0.8f) + 34 * UiScale;
             var size = 19f;
-            var tabFont = GetFont2(size, FontStyle.Regular, "@title");
+            var tabFont = GetFont(size, FontStyle.Regular, "@title");
             Func<Font, float> stripWidth = f =>
             {
                 var width = 40 * UiScale;
@@ -50,7 +50,7 @@ internal sealed partial class Launcher : Form
             };
             // Scaling down rather than truncating a name.
             while (size > 13 && stripWidth(tabFont) + chevronsWidth > available)
-                tabFont = GetFont2(--size, FontStyle.Regular, "@title");
+                tabFont = GetFont(--size, FontStyle.Regular, "@title");
             // The side chevrons are only drawn when no single section is forced and the strip fits
             // at the chosen size.
             var showChevrons = soloSection < 0 && stripWidth(tabFont) + chevronsWidth <= available;
@@ -130,7 +130,7 @@ internal sealed partial class Launcher : Form
         // A pill with its label on it, returning the right edge.
         private float Badge(Graphics g, string text, float x, float centerY, bool colored)
         {
-            var font = GetFont2(12, FontStyle.Regular, "@title");
+            var font = GetFont(12, FontStyle.Regular, "@title");
             var height = Math.Max(26 * UiScale, font.GetHeight(g) + 8 * UiScale);
             var pill = new RectangleF(x, centerY - height / 2f, TextWidth(g, text, font) + 24 * UiScale, height);
             Fill(g, pill, 13 * UiScale, colored ? Color.FromArgb(40, Accent) : Color.FromArgb(14, 255, 255, 255));
@@ -154,7 +154,7 @@ internal sealed partial class Launcher : Form
             // The clip is 4 scaled pixels larger than the list so the focus outline and rounded
             // corners of edge rows are not cut off.
             g.SetClip(RectangleF.Inflate(listArea, 4 * UiScale, 4 * UiScale));
-            var small = GetFont2(12.5f, FontStyle.Regular, "@small");
+            var small = GetFont(12.5f, FontStyle.Regular, "@small");
             for (var index = 0; index < rows.Count; index++)
             {
                 var row = rows[index];
@@ -181,7 +181,7 @@ internal sealed partial class Launcher : Form
                 var main = on ? Color.White : Color.FromArgb(132, 255, 255, 255);
                 if (row.Group)
                 {
-                    var header = GetFont2(15, FontStyle.Bold, "@bold");
+                    var header = GetFont(15, FontStyle.Bold, "@bold");
                     Draw(g, row.Title, header, Accent, new RectangleF(area.X + 16 * UiScale, area.Y, area.Width - 32 * UiScale, area.Height), AlignLeft);
                 }
                 else if (row.Regions != null)
@@ -323,7 +323,7 @@ internal sealed partial class Launcher : Form
             var top = title != null ? CardTitleHeight(g) : 16 * UiScale;
             if (title != null)
                 Draw(g, title, Fit(g, title, 16, FontStyle.Regular, r.Width - 40 * UiScale, "@title"),
-                    Color.White, new RectangleF(r.X + 20 * UiScale, r.Y + 12 * UiScale, r.Width - 40 * UiScale, GetFont2(16, FontStyle.Regular, "@title").GetHeight(g) + 2), AlignLeft);
+                    Color.White, new RectangleF(r.X + 20 * UiScale, r.Y + 12 * UiScale, r.Width - 40 * UiScale, GetFont(16, FontStyle.Regular, "@title").GetHeight(g) + 2), AlignLeft);
             // Inner height is kept at least 1 so a very short card never yields an empty or
             // negative rectangle.
             return new RectangleF(r.X + 20 * UiScale, r.Y + top, r.Width - 40 * UiScale, Math.Max(1, r.Height - top - 14 * UiScale));
@@ -332,7 +332,7 @@ internal sealed partial class Launcher : Form
         // The title strip's own height, from one source for the card's painting and measuring.
         private float CardTitleHeight(Graphics g)
         {
-            return (float)Math.Round(12 * UiScale + GetFont2(16, FontStyle.Regular, "@title").GetHeight(g) + 12 * UiScale);
+            return (float)Math.Round(12 * UiScale + GetFont(16, FontStyle.Regular, "@title").GetHeight(g) + 12 * UiScale);
         }
 
         // The right-hand column: the frame picker or memory cards on their sections, otherwise the
@@ -358,15 +358,15 @@ internal sealed partial class Launcher : Form
             {
                 var machine = owner.TvMachine();
                 var labels = new[] { "Processador", "Placa de vídeo", "Tela", "Escala do Windows" };
-                var labelFont = GetFont2(11.5f, FontStyle.Regular, null);
+                var labelFont = GetFont(11.5f, FontStyle.Regular, null);
                 var labelHeight = labelFont.GetHeight(g);
-                var valueHeight = GetFont2(15.5f, FontStyle.Bold, "@bold").GetHeight(g);
+                var valueHeight = GetFont(15.5f, FontStyle.Bold, "@bold").GetHeight(g);
                 var tileHeight = labelHeight + valueHeight + 12 * UiScale;
-                var profileHeight = GetFont2(15.5f, FontStyle.Bold, "@bold").GetHeight(g) + GetFont2(12.5f, FontStyle.Regular, null).GetHeight(g) + 6 * UiScale;
+                var profileHeight = GetFont(15.5f, FontStyle.Bold, "@bold").GetHeight(g) + GetFont(12.5f, FontStyle.Regular, null).GetHeight(g) + 6 * UiScale;
                 var drawing = Launcher.LastDrawing();
                 // An empty string is treated as no drawing line, so it adds no height to the card.
                 if (string.IsNullOrEmpty(drawing)) drawing = null;
-                var drawingHeight = drawing != null ? GetFont2(12.5f, FontStyle.Regular, null).GetHeight(g) + 2 : 0f;
+                var drawingHeight = drawing != null ? GetFont(12.5f, FontStyle.Regular, null).GetHeight(g) + 2 : 0f;
                 // The card height adds the title strip, two tile rows with their 8 gap, 14 before
                 // the verdict, the verdict and reason, the optional drawing line and 18 padding;
                 // it has to match the positions used below.
@@ -408,7 +408,7 @@ internal sealed partial class Launcher : Form
                 var help = row.Help();
                 if (string.IsNullOrEmpty(help))
                     help = "Valor atual: " + row.Value() + ".";
-                var font = GetFont2(15, FontStyle.Regular, null);
+                var font = GetFont(15, FontStyle.Regular, null);
                 var textHeight = TextHeight(g, help, font, Math.Max(10, side.Width - 40 * UiScale));
                 // The card is cut at the bottom of the column if the wrapped text would run past
                 // it.
@@ -482,7 +482,7 @@ internal sealed partial class Launcher : Form
             using (var veil = new LinearGradientBrush(strip, Color.FromArgb(0, 0, 0, 0), Color.FromArgb(190, 0, 0, 0), LinearGradientMode.Vertical))
                 g.FillRectangle(veil, strip);
             var label = new RectangleF(r.X + 10 * UiScale, r.Bottom - 34 * UiScale, r.Width - 20 * UiScale, 26 * UiScale);
-            Draw(g, Launcher.TvBezelName(key) + (game == 2 ? "" : " · GT1") + " — como fica numa tela 16:9", GetFont2(13, FontStyle.Bold, null), Color.White, label, AlignLeft);
+            Draw(g, Launcher.TvBezelName(key) + (game == 2 ? "" : " · GT1") + " — como fica numa tela 16:9", GetFont(13, FontStyle.Bold, null), Color.White, label, AlignLeft);
         }
 
         // The selected style's preview on top, the styles as 16:9 thumbnails with their names beneath.

@@ -44,7 +44,7 @@ internal sealed partial class Launcher : Form {
         }
         private void PaintMemorySide(Graphics g, RectangleF side) {
             float y = side.Y;
-            Font rowFont = GetFont2(13.5f, FontStyle.Regular, null);
+            Font rowFont = GetFont(13.5f, FontStyle.Regular, null);
             // Each block square is capped at 24 units, or less so that 15 squares plus their
             // 6-unit gaps fit the side; the reserved 40 + 84 units cover the gaps and margins.
             float rowHeight = rowFont.GetHeight(g) + 4f * UiScale, slot = Math.Min(24f * UiScale, (side.Width - 40f * UiScale - 84f * UiScale) / 15f);
@@ -63,7 +63,7 @@ internal sealed partial class Launcher : Form {
                 // A missing file and an unreadable one are told apart: no file means not created
                 // yet, a null save list for an existing file means damaged.
                 string state = !File.Exists(path) ? "Ainda não criado" : saves == null ? "Danificado" : used + " de 15 blocos";
-                Font small = GetFont2(13f, FontStyle.Regular, null); Draw(g, state, small, Soft, new RectangleF(box.X, y + 12f * UiScale, box.Width, small.GetHeight(g) + 2f), AlignRight);
+                Font small = GetFont(13f, FontStyle.Regular, null); Draw(g, state, small, Soft, new RectangleF(box.X, y + 12f * UiScale, box.Width, small.GetHeight(g) + 2f), AlignRight);
                 // Sixteen entries, indexed by block number; only 1 to 15 are drawn, so index 0 is
                 // never shown. A default Color has alpha 0, which marks the slot as free below.
                 Color[] slots = new Color[16];
@@ -118,7 +118,7 @@ internal sealed partial class Launcher : Form {
             // While the launcher is busy the play button is drawn dimmed, without the controller
             // glyph or the arrow.
             bool ready = !owner.busy; string label = ShownGame == 2 ? "Selecionar modo do GT2" : !owner.installed ? "Selecionar disco" : "Jogar Gran Turismo";
-            Font actionFont = GetFont2(17f, FontStyle.Bold, "@bold");
+            Font actionFont = GetFont(17f, FontStyle.Bold, "@bold");
             // The inset must match the glyph and arrow drawn later in the button, or the label
             // would overlap them. Measuring at x = -1000 draws off screen and only returns the
             // width.
@@ -142,10 +142,10 @@ internal sealed partial class Launcher : Form {
             float px = 15f; bool labels = true;
             // Width of the hint strip at the current font size px, with or without labels; it is
             // again measured off screen at x = -1000.
-            Func<float> width = () => { float total = 0f; Font f = GetFont2(px, FontStyle.Regular, null); foreach (KeyValuePair<string, string> h in hints) total += Glyph(g, h.Key, -1000f, 0f, 1f) + (labels ? 8f * UiScale + TextWidth(g, h.Value, f) : 0f) + 18f * UiScale; return total; };
+            Func<float> width = () => { float total = 0f; Font f = GetFont(px, FontStyle.Regular, null); foreach (KeyValuePair<string, string> h in hints) total += Glyph(g, h.Key, -1000f, 0f, 1f) + (labels ? 8f * UiScale + TextWidth(g, h.Value, f) : 0f) + 18f * UiScale; return total; };
             while (px > 12f && width() > available) px--;
             if (width() > available) labels = false;
-            Font font = GetFont2(px, FontStyle.Regular, null); Color color = Color.FromArgb(200, 209, 223);
+            Font font = GetFont(px, FontStyle.Regular, null); Color color = Color.FromArgb(200, 209, 223);
             float x = pad; backArea = RectangleF.Empty;
             foreach (KeyValuePair<string, string> h in hints) {
                 float start = x;
@@ -195,7 +195,7 @@ internal sealed partial class Launcher : Form {
                 default: return ps ? "ps:options" : "ps:menu"; }
         }
         private float Glyph(Graphics g, string name, float x, float centerY, float scale) {
-            Font small = GetFont2(12f * scale, FontStyle.Bold, null);
+            Font small = GetFont(12f * scale, FontStyle.Bold, null);
             float size = Math.Max(26f * UiScale * scale, small.GetHeight(g) + 8f * UiScale * scale);
             // "ps:" names and single characters from this set are drawn as round face buttons; the
             // space in the set is never a name that gets produced.
