@@ -1,5 +1,5 @@
 /* Stands in for the Windows user32, kernel32, winmm and xinput9_1_0 functions the launcher declares,
-   over the window and pad files of $GTRECOMP_WIN32_DIR (default /tmp/gtrecomp-win32); see STANDINS.md.
+   over the window and pad files of $GTRECOMP_WIN32_DIR (default /tmp/gtrecomp-win32); see the README's Stand-ins.
    Built into libuser32.dll.so, libkernel32.dll.so, libwinmm.dll.so and libxinput9_1_0.dll.so. */
 #define _GNU_SOURCE
 #include <fcntl.h>
@@ -143,11 +143,11 @@ uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *processId)
 
 int AttachThreadInput(uint32_t source, uint32_t target, int attach)
 {
-    char a[64], b[64];
+    char task[64], process[64];
     (void)attach;
-    snprintf(a, sizeof a, "/proc/self/task/%u", source);
-    snprintf(b, sizeof b, "/proc/%u", target);
-    return source != target && access(a, F_OK) == 0 && access(b, F_OK) == 0;
+    snprintf(task, sizeof task, "/proc/self/task/%u", source);
+    snprintf(process, sizeof process, "/proc/%u", target);
+    return source != target && access(task, F_OK) == 0 && access(process, F_OK) == 0;
 }
 
 /* Keeps the focused stand-in window in the file "focus"; returns the one focused before. */
